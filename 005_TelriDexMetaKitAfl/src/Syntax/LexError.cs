@@ -1,0 +1,6 @@
+namespace TelriDex.MetaKit.Afl.Syntax;
+
+public sealed record LexError(
+    string Message,
+    TextPos Start,
+    TextPos End);
