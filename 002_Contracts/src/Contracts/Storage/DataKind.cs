@@ -4,6 +4,14 @@ using System.IO;
 
 namespace TelriDex.MetaKit.Contracts.Storage
 {
+    /// <summary>Kind of quote data: end-of-day bars, tick snapshots or one-minute bars.</summary>
+    public enum DataKind
+    {
+        EOD,
+        Tick,
+        Minute,
+    }
+
     /// <summary>
     /// Single source of truth for the on-disk metadata locations and download state keys.
     /// </summary>
