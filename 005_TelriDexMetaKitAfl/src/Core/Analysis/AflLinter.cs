@@ -20,6 +20,9 @@ public sealed class AflLinter(AflCatalog catalog)
 
     private static readonly HashSet<string> FutureFunctions = new(["Zig", "Peak", "Trough", "PeakBars", "TroughBars"], StringComparer.OrdinalIgnoreCase);
 
+    // Tiền tố thư viện của Pine Script/Python: ta.sma(…), math.abs(…).
+    private static readonly HashSet<string> ForeignNamespaces = new(["ta", "math", "np", "request", "strategy"], StringComparer.OrdinalIgnoreCase);
+
     private const string FileNetworkCategory = "Files & network";
 
     public AflLintResult Lint(string code, string? purpose = null)
@@ -27,7 +30,7 @@ public sealed class AflLinter(AflCatalog catalog)
         var (program, errors) = Parser.Parse(code);
         var run = new Run(catalog, code, program);
         run.Diags.AddRange(errors.Select(e => AflDiagnostic.At(DiagnosticCodes.Syntax, DiagnosticSeverity.Error, e.Message, e.Start, e.End)));
-        run.CheckScope(AstWalker.All(program, enterFunctions: false).ToList(), []);
+        run.CheckScope(AstWalker.All(program, enterFunctions: false).ToList(), null);
         foreach (var fn in AstWalker.All(program).OfType<FunctionDecl>())
             run.CheckScope(AstWalker.Descendants(fn, enterFunctions: false).ToList(), fn.Params);
 
@@ -45,6 +48,10 @@ public sealed class AflLinter(AflCatalog catalog)
         private readonly string[] _lines = code.Split('\n');
         private Dictionary<string, AflType> _types = new(StringComparer.OrdinalIgnoreCase);
 
+        // Tên có thể đến từ tệp #include: tên lạ chỉ là cảnh báo.
+        private readonly DiagnosticSeverity _unknownSeverity = program.Body.OfType<PreprocessorStmt>()
+            .Any(p => p.Text.StartsWith("#include", StringComparison.OrdinalIgnoreCase)) ? DiagnosticSeverity.Warning : DiagnosticSeverity.Error;
+
         private void Add(string code, DiagnosticSeverity severity, string message, Node at, DiagnosticFix? fix = null) =>
             Diags.Add(AflDiagnostic.At(code, severity, message, at.Start, at.End, fix));
 
@@ -61,12 +68,12 @@ public sealed class AflLinter(AflCatalog catalog)
 
         private static string Num(double v) => v.ToString(CultureInfo.InvariantCulture);
 
-        /// <summary>Luật theo từng nút và AFL006 trong một phạm vi (mã top-level hoặc thân một hàm).</summary>
-        public void CheckScope(List<Node> nodes, List<string> parameters)
+        /// <summary>Luật theo từng nút và AFL006 trong một phạm vi: mã top-level (<paramref name="parameters"/> null) hoặc thân một hàm.</summary>
+        public void CheckScope(List<Node> nodes, List<string>? parameters)
         {
             _types = new Dictionary<string, AflType>(StringComparer.OrdinalIgnoreCase);
             var assigned = new Dictionary<string, TextPos>(StringComparer.OrdinalIgnoreCase);
-            var declared = new HashSet<string>(parameters, StringComparer.OrdinalIgnoreCase);
+            var declared = new HashSet<string>(parameters ?? [], StringComparer.OrdinalIgnoreCase);
             var notUses = new HashSet<Node>(ReferenceEqualityComparer.Instance);
             foreach (var n in nodes)
             {
@@ -79,7 +86,7 @@ public sealed class AflLinter(AflCatalog catalog)
                             notUses.Add(a.Target is IndexExpr ix ? ix.Target : a.Target);
                         break;
                     case CallExpr c:
-                        notUses.Add(c.Callee);
+                        notUses.Add(c.Callee is MemberExpr { Target: IdentExpr ns } && ForeignNamespaces.Contains(ns.Name) ? ns : c.Callee);
                         break;
                     case ScopeDecl s:
                         declared.UnionWith(s.Names.Select(x => x.Alias));
@@ -100,7 +107,8 @@ public sealed class AflLinter(AflCatalog catalog)
                 if (ever)
                     Add(DiagnosticCodes.Uninitialized, DiagnosticSeverity.Warning, $"'{id.Name}' được dùng trước khi gán giá trị.", id);
                 else
-                    Add(DiagnosticCodes.Uninitialized, DiagnosticSeverity.Error, $"'{id.Name}' chưa từng được gán giá trị (AmiBroker báo Error 29).", id);
+                    Add(DiagnosticCodes.Uninitialized, _unknownSeverity, $"'{id.Name}' chưa từng được gán giá trị (AmiBroker báo Error 29)"
+                        + (parameters is null ? "." : "; trong hàm, biến bên ngoài phải khai báo global hoặc truyền qua tham số."), id);
             }
         }
 
@@ -197,7 +205,7 @@ public sealed class AflLinter(AflCatalog catalog)
         private void CheckCall(CallExpr c)
         {
             if (c.Callee is MemberExpr m && AstWalker.DottedName(m) is { } dotted && dotted.Split('.') is [var ns, var member]
-                && ns.ToLowerInvariant() is "ta" or "math" or "np" or "request" or "strategy" && Resolve(member) is { } mapped)
+                && ForeignNamespaces.Contains(ns) && Resolve(member) is { } mapped)
             {
                 Add(DiagnosticCodes.NonAflAlias, DiagnosticSeverity.Error, $"'{dotted}' không phải AFL; trong AFL dùng {mapped}.", m, new DiagnosticFix($"Đổi thành {mapped}", mapped));
                 return;
@@ -219,7 +227,7 @@ public sealed class AflLinter(AflCatalog catalog)
                 else
                 {
                     var near = Nearest(name, catalog.File.Functions.Select(x => x.Name));
-                    Add(DiagnosticCodes.UnknownFunction, DiagnosticSeverity.Error, $"Không có hàm '{name}' trong AFL (AmiBroker báo Invalid identifier)" + (near is null ? "." : $"; có phải {near}?"),
+                    Add(DiagnosticCodes.UnknownFunction, _unknownSeverity, $"Không có hàm '{name}' trong AFL (AmiBroker báo Invalid identifier)" + (near is null ? "." : $"; có phải {near}?"),
                         callee, near is null ? null : new DiagnosticFix($"Đổi thành {near}", near));
                 }
                 return;
