@@ -24,7 +24,7 @@ public sealed class AmiDataStore
 
     private static object LockFor(string path) => FileLocks.GetOrAdd(path, _ => new object());
 
-    public bool Write(string dataDir, SymbolItem symbol, DataKind kind, IList<Quote> quotes, bool sort)
+    public bool Write(string dataDir, SymbolItem symbol, DataKind kind, IList<Quote> quotes, bool overwrite = false, bool append = false)
     {
         if (quotes.Count == 0) return true;
         var path = FilePath(dataDir, kind, symbol.Type, symbol.Symbol);
@@ -33,7 +33,7 @@ public sealed class AmiDataStore
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             lock (LockFor(path))
             using (var writer = new AmiDatWriter(path))
-                writer.WriteQuotes(quotes, sort);
+                writer.WriteQuotes(quotes, overwrite && !append);
             return true;
         }
         catch (Exception ex)

@@ -43,7 +43,7 @@ public sealed class DataExplorer
         foreach (var type in _catalog.Types.OrderBy(t => t.Priority))
             foreach (DataKind kind in DataPaths.AllKinds())
             {
-                if ((kind == DataKind.Eod && !type.HasEOD) || (kind != DataKind.Eod && !type.HasIntraday))
+                if ((kind == DataKind.EOD && !type.HasEOD) || (kind != DataKind.EOD && !type.HasIntraday))
                     continue;
                 string dir = DataPaths.KindDir(dataDir, kind, type.Type);
                 var row = new DataHealthRowView { Type = type.Type, Name = type.Name ?? type.Type, Kind = kind };

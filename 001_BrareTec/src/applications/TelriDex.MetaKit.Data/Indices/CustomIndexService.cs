@@ -116,7 +116,7 @@ public sealed class CustomIndexService
 
     /// <summary>Tính giá trị các chỉ số — chạy trên luồng nền qua Task.Run.</summary>
     public async Task CalculateAsync(float baseValue, int baseDate, SymbolType stockType,
-        bool metaStock, IProgress<IndexProgressView> progress, CancellationToken ct)
+        bool metaStock, IProgress<IndexProgressView> progress, CancellationToken ct = default)
     {
         List<CustomIndex> indices;
         string? dataDir;
@@ -149,8 +149,8 @@ public sealed class CustomIndexService
                 var calc = CalculateIndex(dataDir, baseValue, baseDate, idx, stockType);
                 var quotes = calc.Values.ToList();
                 var item = new SymbolItem { Exchange = "", Name = idx.Name, Symbol = idx.Symbol, Type = "custom" };
-                _ami.DeleteAll(dataDir, item, DataKind.Eod);
-                _ami.Write(dataDir, item, DataKind.Eod, quotes, append: true);
+                _ami.DeleteAll(dataDir, item, DataKind.EOD);
+                _ami.Write(dataDir, item, DataKind.EOD, quotes, append: true);
             }
         }, ct);
     }
@@ -161,7 +161,7 @@ public sealed class CustomIndexService
         var all = new Dictionary<int, List<Quote>>();
         foreach (string sym in index.SymbolsInIndex)
         {
-            var quotes = _ami.Read(dataDir, sym, stockType.Type, DataKind.Eod, 10000);
+            var quotes = _ami.Read(dataDir, sym, stockType.Type, DataKind.EOD, 10000);
             foreach (var q in quotes) q.Symbol = sym;
             foreach (var q in quotes.Where(q => q.Date >= baseDate))
             {

@@ -211,7 +211,7 @@ public sealed class SymbolCatalog
     }
 
     /// <summary>Ghi siêu dữ liệu plugin (JSON) để chương trình khác đọc.</summary>
-    public void Persist(string dataDir, bool includeInfo)
+    public void Persist(string dataDir, bool symbolInfoUpdated = false)
     {
         try
         {
@@ -232,7 +232,7 @@ public sealed class SymbolCatalog
 
             AtomicFile.WriteJson(Path.Combine(extra, "symbols.json"), Envelope(symbols), JsonDefaults.Pascal);
             AtomicFile.WriteJson(Path.Combine(extra, "types.json"), Envelope(types), JsonDefaults.Pascal);
-            if (includeInfo && info.Count > 0)
+            if (symbolInfoUpdated && info.Count > 0)
                 AtomicFile.WriteJson(Path.Combine(extra, "symbolInfo.json"), Envelope(info), JsonDefaults.Pascal);
         }
         catch (Exception ex)
