@@ -22,10 +22,10 @@ namespace TelriDex.Stubs.Server
             builder.WebHost.UseUrls(urls);
             builder.Services.AddSingleton<Accounts>();
             builder.Services.AddSingleton(new Market(TimeSpan.FromSeconds(builder.Configuration.GetValue("PushSeconds", 2.0))));
-            builder.Services.AddSignalR();
+            // The TelriDex API speaks PascalCase JSON (JsonDefaults.Pascal on the client side).
+            builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
             builder.Services.AddHostedService<QuotePusher>();
-            builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.NumberHandling =
-                System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals);
+            builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 
             var app = builder.Build();
             Auth.Map(app);

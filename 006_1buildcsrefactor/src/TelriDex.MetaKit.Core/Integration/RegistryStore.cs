@@ -35,14 +35,19 @@ public sealed class RegistryStore
         Write(MetaKitRegistry.AppVersion, version, RegistryValueKind.String);
     }
 
-    static object? Read(string name)
+    /// <summary>Test seam: values kept in memory instead of HKCU (the registry throws off Windows).</summary>
+    internal Dictionary<string, object?>? Values { get; init; }
+
+    object? Read(string name)
     {
+        if (Values is not null) return Values.GetValueOrDefault(name);
         using var key = Registry.CurrentUser.OpenSubKey(MetaKitRegistry.KeyPath, false);
         return key?.GetValue(name);
     }
 
-    static void Write(string name, object? value, RegistryValueKind kind)
+    void Write(string name, object? value, RegistryValueKind kind)
     {
+        if (Values is not null) { Values[name] = value; return; }
         using var key = Registry.CurrentUser.CreateSubKey(MetaKitRegistry.KeyPath, true);
         if (value is null) key.DeleteValue(name, throwOnMissingValue: false);
         else key.SetValue(name, value, kind);

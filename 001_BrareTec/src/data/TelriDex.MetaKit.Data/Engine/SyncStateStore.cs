@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using TelriDex.MetaKit.Contracts;
 using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core.Common;

@@ -1,4 +1,5 @@
 using TelriDex.MetaKit.Contracts;
+using TelriDex.MetaKit.Contracts.Storage;
 
 namespace TelriDex.MetaKit.Data.Engine;
 

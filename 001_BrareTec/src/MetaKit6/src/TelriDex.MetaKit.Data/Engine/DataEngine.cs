@@ -21,7 +21,7 @@ namespace TelriDex.MetaKit.Data.Engine;
 public sealed class DataEngine : IAsyncDisposable
 {
     private const int WriterCount = 5;
-    private static readonly TimeSpan AdjustedInterval = TimeSpan.FromSeconds(30);
+    internal static TimeSpan AdjustedInterval { get; set; } = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan ServerDataInterval = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan SaveInterval = TimeSpan.FromSeconds(10);
 
