@@ -94,7 +94,7 @@ public class LegacyFormatsTests
         "BDdkMWMGBgAAAAVCQU5LUwYHAAAAC05nw6JuIGjDoG5nCQgAAAARCAAAAAIAAAAGCQAAAANWQ0IGCgAAAANCSUQL";
 
     // MetaKit 5 Symbols graph, serialized once by BinaryFormatter (Mono) in a throwaway program.
-    const string Symbols =
+    internal const string Symbols =
         "AAEAAAD/////AQAAAAAAAAAMAgAAAD5NZXRhS2l0LCBWZXJzaW9uPTAuMC4wLjAsIEN1bHR1cmU9bmV1dHJhbCwgUHVibGljS2V5VG9rZW49bn" +
         "VsbAQBAAAAgAFTeXN0ZW0uQ29sbGVjdGlvbnMuR2VuZXJpYy5MaXN0YDFbW01ldGFLaXQuRW50aXRpZXMuU3ltYm9sSXRlbSwgTWV0YUtpdCwg" +
         "VmVyc2lvbj0wLjAuMC4wLCBDdWx0dXJlPW5ldXRyYWwsIFB1YmxpY0tleVRva2VuPW51bGxdXQMAAAAGX2l0ZW1zBV9zaXplCF92ZXJzaW9uBA" +
@@ -105,7 +105,7 @@ public class LegacyFormatsTests
         "NrAQUAAAAEAAAABgsAAAAACgoKCQoAAAAL";
 
     // MetaKit 5 SymbolTypes graph, serialized once by BinaryFormatter (Mono) in a throwaway program.
-    const string SymbolTypes =
+    internal const string SymbolTypes =
         "AAEAAAD/////AQAAAAAAAAAMAgAAAD5NZXRhS2l0LCBWZXJzaW9uPTAuMC4wLjAsIEN1bHR1cmU9bmV1dHJhbCwgUHVibGljS2V5VG9rZW49bn" +
         "VsbAQBAAAAgAFTeXN0ZW0uQ29sbGVjdGlvbnMuR2VuZXJpYy5MaXN0YDFbW01ldGFLaXQuRW50aXRpZXMuU3ltYm9sVHlwZSwgTWV0YUtpdCwg" +
         "VmVyc2lvbj0wLjAuMC4wLCBDdWx0dXJlPW5ldXRyYWwsIFB1YmxpY0tleVRva2VuPW51bGxdXQMAAAAGX2l0ZW1zBV9zaXplCF92ZXJzaW9uBA" +

@@ -37,5 +37,15 @@ public sealed class CatalogTests
         Assert.Equal("Tập đoàn Hòa Phát", loaded.GetSymbol("HPG", "stock")!.Name);
         Assert.Equal("Hòa Phát", loaded.GetInfo("HPG", "stock")!.FullName);
         Assert.Equal(3, loaded.Types.Count);
+
+        // MetaKit 5 left its list in .dat files (BinaryFormatter graphs).
+        var legacy = Path.Combine(DataTestKit.TempDir(), "Extra");
+        Directory.CreateDirectory(legacy);
+        File.WriteAllBytes(Path.Combine(legacy, "symbols.dat"), Convert.FromBase64String(Core.LegacyFormatsTests.Symbols));
+        File.WriteAllBytes(Path.Combine(legacy, "types.dat"), Convert.FromBase64String(Core.LegacyFormatsTests.SymbolTypes));
+        var old = new SymbolCatalog(NullLogger<SymbolCatalog>.Instance);
+        old.LoadCache(Path.GetDirectoryName(legacy)!);
+        Assert.Equal("FPT Corp", old.GetSymbol("FPT", "stock")!.Name);
+        Assert.Equal(["stock", "index"], old.Types.Select(t => t.Type));
     }
 }
