@@ -29,6 +29,9 @@ namespace TelriDex.MetaKit.AmiPlugin.Realtime
 
         public static readonly Uri ProductionBaseAddress = new Uri("https://ais.quotes.example/");
 
+        /// <summary>Biến môi trường thay địa chỉ production (chạy thử với máy chủ trên 127.0.0.1).</summary>
+        internal const string BaseAddressVariable = "METAKIT6_API_URL";
+
         private static readonly object DefaultSync = new object();
         private static RealtimeService _default;
 
@@ -94,13 +97,19 @@ namespace TelriDex.MetaKit.AmiPlugin.Realtime
                     if (_default == null)
                     {
                         _default = new RealtimeService(
-                            ProductionBaseAddress,
+                            BaseAddress(),
                             AccessTokenProvider.Read,
                             interval: TimeSpan.FromSeconds(3));
                     }
                     return _default;
                 }
             }
+        }
+
+        private static Uri BaseAddress()
+        {
+            string configured = Environment.GetEnvironmentVariable(BaseAddressVariable);
+            return string.IsNullOrWhiteSpace(configured) ? ProductionBaseAddress : new Uri(configured.Trim().TrimEnd('/') + "/");
         }
 
         public static void ShutdownDefault()
