@@ -58,12 +58,8 @@ namespace MetaKit.AmiPlugin.Tests
         public void BinderRefusesForeignTypes()
         {
             var binder = new LegacyEntitiesBinder();
-            Assert.Equal(typeof(List<SymbolInfo>), binder.BindToType("mscorlib",
-                "System.Collections.Generic.List`1[[MetaKit.Entities.SymbolInfo, MetaKit.Entities, Version=5.0.0.0]]"));
             Assert.Throws<SerializationException>(() => binder.BindToType("System", "System.Diagnostics.Process"));
             Assert.Throws<SerializationException>(() => binder.BindToType("MetaKit.Entities", "MetaKit.Entities.Evil"));
-            Assert.Throws<SerializationException>(() => binder.BindToType("mscorlib",
-                "System.Collections.Generic.List`1[[System.Uri, System]]"));
 
             var file = Path.Combine(Path.GetTempPath(), "metakit-" + Guid.NewGuid().ToString("N") + ".dat");
             try

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using TelriDex.MetaKit.AmiPlugin;
+using TelriDex.MetaKit.AmiPlugin.Data;
 using TelriDex.MetaKit.AmiPlugin.Realtime;
+using TelriDex.MetaKit.Contracts;
 using TelriDex.MetaKit.Contracts.Storage;
 using static MetaKit.AmiPlugin.Tests.DataFolder;
 
@@ -85,6 +89,35 @@ namespace MetaKit.AmiPlugin.Tests
             }
         }
 
+        [Fact]
+        public void WatcherReportsTheTickerTheAppWritesAndReloadsANewSymbolList()
+        {
+            using (var data = DataFolder.Standard())
+            using (var source = new DataSource(null))
+            {
+                var changed = new BlockingCollection<string>();
+                source.DataSourceChanged += t => changed.Add(t ?? "(catalog)");
+                data.WriteBars(DataKind.EOD, "index", "VNINDEX", Bar(20240101, 0, 1190));
+                Assert.Equal(7, source.Catalog.Count);
+                source.EnsureWatcher();
+
+                data.WriteBars(DataKind.EOD, "index", "VNINDEX", Bar(20240102, 0, 1200));
+                Assert.Equal("VNINDEX", Next(changed, s => s != "(catalog)"));
+
+                data.WriteMetadata(DataPaths.SymbolsJson, new List<SymbolItem> { new SymbolItem { Symbol = "VN30", Type = "index" } });
+                Assert.Equal("(catalog)", Next(changed, s => s == "(catalog)"));
+                Assert.NotNull(source.Catalog.FindSymbol("VN30"));
+            }
+        }
+
+        private static string Next(BlockingCollection<string> changed, Func<string, bool> wanted)
+        {
+            var wait = Stopwatch.StartNew();
+            string item;
+            while (changed.TryTake(out item, TimeSpan.FromSeconds(10) - wait.Elapsed))
+                if (wanted(item)) return item;
+            return null;
+        }
         private static void AssertStatus(int code, uint colour, string text)
         {
             var status = AmiBroker.GetStatus();

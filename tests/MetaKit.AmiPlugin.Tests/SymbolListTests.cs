@@ -55,23 +55,14 @@ namespace MetaKit.AmiPlugin.Tests
 
                 Assert.Equal(new[] { 2, 4, 6, 7 }, updater.Run(summary, 2).ToArray());
 
-                Assert.Equal(7, summary.Processed);
-                Assert.Equal(3, summary.Groups);
-                Assert.Equal(2, summary.Markets);
-                Assert.Equal(2, summary.Sectors);
-                Assert.Equal(2, summary.Industries);
-                Assert.Equal(1, summary.Errors);
+                Assert.Equal(new[] { 7, 3, 2, 2, 2, 1, 6 }, new[] { summary.Processed, summary.Groups, summary.Markets,
+                    summary.Sectors, summary.Industries, summary.Errors, summary.StockQty });
                 Assert.StartsWith("9000: ", summary.FirstError);
-                Assert.Equal(6, summary.StockQty);
 
                 // Groups by type priority, markets as met, ICB level 1 and level 3 without diacritics.
-                Assert.Equal("Chi so", site.Categories[Tuple.Create(1, 0)]);
-                Assert.Equal("Co phieu", site.Categories[Tuple.Create(1, 1)]);
-                Assert.Equal("HOSE", site.Categories[Tuple.Create(0, 1)]);
-                Assert.Equal("HNX", site.Categories[Tuple.Create(0, 2)]);
-                Assert.Equal("Cong nghe", site.Categories[Tuple.Create(2, 1)]);
-                Assert.Equal("Phan mem", site.Categories[Tuple.Create(3, 1)]);
-                Assert.Equal("Ngan hang", site.Categories[Tuple.Create(3, 2)]);
+                Assert.Equal(new[] { "Chi so", "Co phieu", "HOSE", "HNX", "Cong nghe", "Phan mem", "Ngan hang" },
+                    new[] { Tuple.Create(1, 0), Tuple.Create(1, 1), Tuple.Create(0, 1), Tuple.Create(0, 2), Tuple.Create(2, 1),
+                        Tuple.Create(3, 1), Tuple.Create(3, 2) }.Select(c => site.Categories[c]));
                 Assert.Equal(2, site.SectorOf[2]);
 
                 var fpt = site.Stock("FPT");
