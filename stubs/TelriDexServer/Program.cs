@@ -21,6 +21,7 @@ namespace TelriDex.Stubs.Server
                     throw new ArgumentException($"The stub listens on 127.0.0.1 only, not {url}");
             builder.WebHost.UseUrls(urls);
             builder.Services.AddSingleton<Accounts>();
+            builder.Services.AddSingleton<AiUsage>();
             builder.Services.AddSingleton(new Market(TimeSpan.FromSeconds(builder.Configuration.GetValue("PushSeconds", 2.0))));
             // The TelriDex API speaks PascalCase JSON (JsonDefaults.Pascal on the client side).
             builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
@@ -30,6 +31,7 @@ namespace TelriDex.Stubs.Server
             var app = builder.Build();
             Auth.Map(app);
             MarketData.Map(app);
+            Ai.Map(app);
             app.MapHub<QuotesHub>("/hubs/quotes");
             return app;
         }
