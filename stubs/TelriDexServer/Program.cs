@@ -30,6 +30,7 @@ namespace TelriDex.Stubs.Server
             var app = builder.Build();
             Auth.Map(app);
             MarketData.Map(app);
+            Downloads.Map(app);
             app.MapHub<QuotesHub>("/hubs/quotes");
             return app;
         }

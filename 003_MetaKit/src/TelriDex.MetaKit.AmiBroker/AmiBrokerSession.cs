@@ -219,9 +219,9 @@ public sealed class AmiBrokerSession : IDisposable
     public Task<bool> RunAnalysisDocAsync(
         string apxPath,
         AnalysisAction action,
-        string? exportPath,
-        bool closeWhenDone,
-        CancellationToken ct,
+        string? exportPath = null,
+        bool closeWhenDone = false,
+        CancellationToken ct = default,
         Action<AmiDialog>? onDialog = null) =>
         _sta.InvokeAsync(() => Retry(() =>
         {

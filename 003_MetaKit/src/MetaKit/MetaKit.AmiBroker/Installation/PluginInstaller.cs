@@ -119,7 +119,7 @@ public sealed class PluginInstaller
     }
 
     /// <summary>Tải TelriDex.dll về file tạm.</summary>
-    public async Task<string> DownloadAflPluginAsync(int bitness, CancellationToken ct)
+    public async Task<string> DownloadAflPluginAsync(int bitness, CancellationToken ct = default)
     {
         var url = _endpoints.AmiPluginsBaseUrl + (bitness == 64 ? "x64/TelriDex.dll" : "TelriDex.dll");
         var bytes = await _http.GetByteArrayAsync(url, ct);
@@ -133,7 +133,7 @@ public sealed class PluginInstaller
     }
 
     /// <summary>Tải Formulas.zip về file tạm.</summary>
-    public async Task<string> DownloadScriptsAsync(int bitness, CancellationToken ct)
+    public async Task<string> DownloadScriptsAsync(int bitness, CancellationToken ct = default)
     {
         var url = _endpoints.AmiScriptsBaseUrl + (bitness == 64 ? "x64/Formulas.zip" : "Formulas.zip");
         var bytes = await _http.GetByteArrayAsync(url, ct);

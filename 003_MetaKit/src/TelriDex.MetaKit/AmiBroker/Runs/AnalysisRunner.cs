@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using TelriDex.MetaKit.AmiBroker.Com;
+using TelriDex.MetaKit.AmiBroker.Models;
 using TelriDex.MetaKit.Contracts;
+using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core;
 using TelriDex.MetaKit.Core.Common;
 using TelriDex.MetaKit.Core.Settings;
@@ -149,7 +151,7 @@ public sealed class AnalysisRunner
         log("info", universe == null ? "Phạm vi: mọi mã trong database AmiBroker." : $"Phạm vi: {universe.Count:N0} mã.");
 
         label("Đang kết nối AmiBroker…", 5);
-        var probe = await _session.ProbeAsync(connect: true);
+        var probe = await _session.ProbeAsync(launch: true);
         if (!probe.Connected)
         {
             result.Errors.Add(new RunErrorModel { Message = probe.Error ?? "Không kết nối được AmiBroker." });
@@ -302,7 +304,7 @@ public sealed class AnalysisRunner
         var dataDir = _settings.Current.DataDir;
         var bench = new List<(int, double)>();
         if (!string.IsNullOrEmpty(dataDir))
-            bench = _ami.Read(dataDir, "VNINDEX", "index", DataKind.EndOfDay, 20000)
+            bench = _ami.Read(dataDir, "VNINDEX", "index", DataKind.EOD, 20000)
                 .Select(q => (q.Date, (double)q.Close)).ToList();
 
         return BacktestAnalytics.Compute(new BacktestAnalytics.Input

@@ -31,6 +31,8 @@ public sealed class AmiFormulaException : InvalidOperationException
 {
     public IReadOnlyList<AmiDialog> Dialogs { get; }
 
+    public AmiFormulaException(IReadOnlyList<AmiDialog> dialogs) : base(Summary(dialogs)) => Dialogs = dialogs;
+
     private static string Summary(IReadOnlyList<AmiDialog> dialogs)
     {
         var lines = (dialogs.Count > 0 ? dialogs[0].Text : "")

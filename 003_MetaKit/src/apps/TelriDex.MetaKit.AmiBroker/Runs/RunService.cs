@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
 using TelriDex.MetaKit.Contracts;
+using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core;
 using TelriDex.MetaKit.Core.Common;
 using TelriDex.MetaKit.Core.Settings;
@@ -352,12 +353,12 @@ public sealed class RunService
 
         var m = new SymbolChartModel();
         var kind = "stock";
-        m.Bars = _explorer.GetBars(dir, symbol, kind, DataKind.Auto, null, null, 2000);
+        m.Bars = _explorer.GetBars(dir, symbol, kind, DataKind.EOD, null, null, 2000);
         if (m.Bars.Date.Count == 0)
         {
             foreach (var k in new[] { "index", "futures", "warrant", "custom" })
             {
-                m.Bars = _explorer.GetBars(dir, symbol, k, DataKind.Auto, null, null, 2000);
+                m.Bars = _explorer.GetBars(dir, symbol, k, DataKind.EOD, null, null, 2000);
                 if (m.Bars.Date.Count > 0) break;
             }
         }
@@ -419,9 +420,7 @@ public sealed class RunService
                     t.Shares.ToString(inv), t.Profit.ToString("0", inv), t.ProfitPct.ToString("0.####", inv),
                     t.Bars.ToString(inv), t.Open ? "1" : "0"));
         }
-        var file = Path.Combine(_paths.Temp, "metakit-" + id + ".csv");
-        File.WriteAllText(file, sb.ToString(), new UTF8Encoding(true));
-        return file;
+        return sb.ToString();
     }
 
     private static string Csv(string value) =>
