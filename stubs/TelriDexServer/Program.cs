@@ -32,6 +32,7 @@ namespace TelriDex.Stubs.Server
             Auth.Map(app);
             MarketData.Map(app);
             Ai.Map(app);
+            Downloads.Map(app);
             app.MapHub<QuotesHub>("/hubs/quotes");
             return app;
         }
