@@ -1,4 +1,4 @@
-// Stand-in for the TelriDex servers (sign-in server, REST API, realtime hub): one ASP.NET Core process
+// Stand-in for the TelriDex servers (sign-in server, REST API, realtime hub, AI model endpoint): one ASP.NET Core process
 // on 127.0.0.1 whose market data comes from the generator in Market.cs. Start:
 //   dotnet stubs/TelriDexServer/bin/Debug/net10.0/TelriDexServer.dll --urls http://127.0.0.1:5080
 // and point the program at it with METAKIT_SERVER=http://127.0.0.1:5080.
