@@ -55,6 +55,15 @@ sealed class StudioHost
     }
 }
 
+/// <summary>Fails with a retryable error the first time, then calls the model behind it.</summary>
+sealed class FlakyModel(ILlmClient inner) : ILlmClient
+{
+    public int Calls;
+
+    public Task<LlmResult> CompleteAsync(LlmRequest request, ILlmStreamSink sink, CancellationToken ct) =>
+        ++Calls == 1 ? throw new LlmException("server", "503", retryable: true, retryAfter: TimeSpan.FromMilliseconds(10)) : inner.CompleteAsync(request, sink, ct);
+}
+
 /// <summary>A model that calls the tool named by the user message ("tool {json}"), then answers with the tool's output.</summary>
 sealed class ToolCallingModel : ILlmClient
 {
@@ -169,7 +178,7 @@ public class AgentTests(StubServerFixture server) : IClassFixture<StubServerFixt
     }
 
     [Fact]
-    public async Task Membership_token_and_output_limits_are_enforced()
+    public async Task Membership_token_retries_and_output_limits()
     {
         var free = new StudioHost(server, await server.SignInAsync(), level: 1);
         var conversation = free.Db.CreateConversation(null, null, "", null);
@@ -178,6 +187,12 @@ public class AgentTests(StubServerFixture server) : IClassFixture<StubServerFixt
         var host = new StudioHost(server, "expired.token.value");
         host.Agent.Send(new SendParamsModel { ConversationId = host.Db.CreateConversation(null, null, "", null).Id, Text = "Chào" });
         Assert.Equal("ai.unauthorized", (await host.Until("turn.error"))[^1].Kind);
+
+        FlakyModel? flaky = null;
+        var retried = new StudioHost(server, "unused", _ => flaky = new FlakyModel(new ToolCallingModel()));
+        retried.Agent.Send(new SendParamsModel { ConversationId = retried.Db.CreateConversation(null, null, Code, null).Id, Text = """afl_docs {"query":"MA"}""" });
+        Assert.Equal("done", (await retried.Until("turn.completed")).Single(e => e.Type == "tool.completed").Status);
+        Assert.Equal(3, flaky!.Calls);                                   // the failed call, the tool call, the answer
 
         var client = new ResponsesLlmClient(server.Endpoints, free.Auth, NullLogger<ResponsesLlmClient>.Instance);
         var cut = await client.CompleteAsync(new LlmRequest { Model = "m", Instructions = "", Input = [LlmItem.User("Một câu hỏi khá dài về bộ lọc cổ phiếu")], MaxOutputTokens = 5 },
