@@ -1,4 +1,4 @@
-// Stand-in for the TelriDex servers (sign-in server, REST API, realtime hub): one ASP.NET Core process
+// Stand-in for the TelriDex servers (sign-in server, REST API, realtime hub, AI model endpoint): one ASP.NET Core process
 // on 127.0.0.1 whose market data comes from the generator in Market.cs. Start:
 //   dotnet stubs/TelriDexServer/bin/Debug/net10.0/TelriDexServer.dll --urls http://127.0.0.1:5080
 // and point the program at it with METAKIT_SERVER=http://127.0.0.1:5080.
@@ -21,6 +21,7 @@ namespace TelriDex.Stubs.Server
                     throw new ArgumentException($"The stub listens on 127.0.0.1 only, not {url}");
             builder.WebHost.UseUrls(urls);
             builder.Services.AddSingleton<Accounts>();
+            builder.Services.AddSingleton<AiUsage>();
             builder.Services.AddSingleton(new Market(TimeSpan.FromSeconds(builder.Configuration.GetValue("PushSeconds", 2.0))));
             // The TelriDex API speaks PascalCase JSON (JsonDefaults.Pascal on the client side).
             builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions.PropertyNamingPolicy = null);
@@ -30,6 +31,8 @@ namespace TelriDex.Stubs.Server
             var app = builder.Build();
             Auth.Map(app);
             MarketData.Map(app);
+            Ai.Map(app);
+            Downloads.Map(app);
             app.MapHub<QuotesHub>("/hubs/quotes");
             return app;
         }
