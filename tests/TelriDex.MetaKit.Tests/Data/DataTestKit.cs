@@ -74,6 +74,7 @@ public sealed class EngineHost : IAsyncDisposable
     public required SymbolCatalog Catalog { get; init; }
     public required RealtimeClient Realtime { get; init; }
     public required RecordingApi Api { get; init; }
+    public required CustomIndexService Indices { get; init; }
     public required string DataDir { get; init; }
 
     public static EngineHost Create(string root, TelriDexEndpoints endpoints, AuthService auth, Action<AppSettings>? settings = null)
@@ -86,10 +87,11 @@ public sealed class EngineHost : IAsyncDisposable
         var catalog = new SymbolCatalog(NullLogger<SymbolCatalog>.Instance);
         var ami = new AmiDataStore(NullLogger<AmiDataStore>.Instance);
         var metaStock = new MetaStockSink(NullLogger<MetaStockSink>.Instance);
+        var indices = new CustomIndexService(ami, metaStock, NullLogger<CustomIndexService>.Instance);
         var engine = new DataEngine(api, realtime, catalog, new SyncStateStore(NullLogger<SyncStateStore>.Instance), ami, metaStock,
-            new CustomIndexService(ami, metaStock, NullLogger<CustomIndexService>.Instance), settingsStore, auth,
+            indices, settingsStore, auth,
             new RegistryStore { Values = new() }, new ListNotifier(), NullLogger<DataEngine>.Instance);
-        return new EngineHost { Settings = settingsStore, Engine = engine, Catalog = catalog, Realtime = realtime, Api = api, DataDir = dataDir };
+        return new EngineHost { Settings = settingsStore, Engine = engine, Catalog = catalog, Realtime = realtime, Api = api, Indices = indices, DataDir = dataDir };
     }
 
     /// <summary>Waits until the first sync has downloaded and written everything.</summary>
