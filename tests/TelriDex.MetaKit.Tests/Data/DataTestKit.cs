@@ -97,7 +97,7 @@ public sealed class EngineHost : IAsyncDisposable
     /// <summary>Waits until the first sync has downloaded and written everything.</summary>
     public async Task WaitSyncedAsync()
     {
-        await Until(() => Engine.GetStatus() is { Engine: "running", InitialSyncInProgress: false, Downloading: null, Waiting.Count: 0 } s
+        await Until(() => Engine.GetStatus() is { Engine: "running", InitialSyncInProgress: false, Downloading: null, WritingSymbol: null, Waiting.Count: 0 } s
                           && s.Queue.All(q => q.Eod + q.Tick + q.Minute == 0) && Api.Requests.Count > 0, "first sync");
         await Task.Delay(300); // the last dequeued items are being written
     }

@@ -174,6 +174,7 @@ public sealed class StudioAgent
             }
             assistant.Usage = TokenUsageModel.From(usage);
             _db.SaveMessage(conversation.Id, assistant);
+            lock (_gate) _turns.Remove(turn.Id); // not busy once the page hears the turn end
             Emit(turn, "turn.completed", e => { e.Usage = assistant.Usage; e.Status = assistant.Error is null ? "completed" : "incomplete"; e.StrategyId = ctx.StrategyId; });
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -188,7 +189,6 @@ public sealed class StudioAgent
         }
         finally
         {
-            lock (_gate) _turns.Remove(turn.Id);
             turn.Cts.Dispose();
         }
     }
@@ -197,6 +197,7 @@ public sealed class StudioAgent
     {
         assistant.Error = error;
         assistant.Usage = TokenUsageModel.From(usage);
+        lock (_gate) _turns.Remove(turn.Id);
         try { _db.SaveMessage(turn.ConversationId, assistant); }
         catch (Exception ex) { _log.LogWarning(ex, "Không lưu được tin nhắn AI {Message}", assistant.Id); }
         Emit(turn, type, e => { e.Error = message; e.Kind = code; e.Usage = assistant.Usage; });
