@@ -3,7 +3,10 @@ namespace TelriDex.MetaKit.App.Bridge;
 public sealed record OperationResultDto(
     bool Ok,
     string Message,
-    string? Path = null);
+    string? Path = null)
+{
+    public static implicit operator AmiBroker.OperationResultView(OperationResultDto d) => new() { Ok = d.Ok, Message = d.Message, Path = d.Path };
+}
 
 public sealed class AppInfoDto
 {
