@@ -358,7 +358,7 @@ public static class BridgeMethods
     {
         nameof(DataKind.Tick) => DataKind.Tick,
         nameof(DataKind.Minute) => DataKind.Minute,
-        _ => DataKind.EndOfDay,
+        _ => DataKind.EOD,
     };
 
     private static CustomIndexDto ToDto(CustomIndex i) => new()

@@ -61,7 +61,7 @@ public sealed class AccountMonitor : IDisposable
     }
 
     /// <summary>Làm mới một vòng.</summary>
-    public async Task RefreshAsync(CancellationToken ct)
+    public async Task RefreshAsync(CancellationToken ct = default)
     {
         if (!_auth.IsLoggedIn) return;
 
