@@ -1,3 +1,5 @@
+using TelriDex.MetaKit.App.Services;
+
 namespace TelriDex.MetaKit.App.Bridge;
 
 // Kiểu trả về và tham số mà BridgeMethods dựng (bổ sung cho BridgeContracts.cs).
@@ -17,15 +19,6 @@ public sealed class GetBarsParams
     public string? Kind { get; set; }
     public int? From { get; set; }
     public int? To { get; set; }
-    public int? Limit { get; set; }
-}
-
-/// <summary>Một chuỗi giá UI đang xem: có dữ liệu mới thì host đẩy sự kiện <c>data.bars</c>.</summary>
-public sealed class WatchedBars
-{
-    public string Symbol { get; set; } = "";
-    public string Type { get; set; } = "";
-    public string? Kind { get; set; }
     public int? Limit { get; set; }
 }
 

@@ -1,8 +1,16 @@
-using TelriDex.MetaKit.App.Bridge;
 using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Data.Explorer;
 
 namespace TelriDex.MetaKit.App.Services;
+
+/// <summary>Một chuỗi giá UI đang xem: có dữ liệu mới thì host đẩy sự kiện <c>data.bars</c>.</summary>
+public sealed class WatchedBars
+{
+    public string Symbol { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string? Kind { get; set; }
+    public int? Limit { get; set; }
+}
 
 /// <summary>
 /// Chuỗi giá UI đang xem (<c>data.watchBars</c>): khi engine ghi một mã đang xem (hoặc cả loại mã qua <see cref="MarkType"/>),
