@@ -87,15 +87,16 @@ public sealed class AppHost : INotifier, IDisposable
         AmiStatus = new AmiStatusCache(Locator, Session, L<AmiStatusCache>());
         Runner = new AnalysisRunner(Session, Catalog, AmiData, Settings, Paths, L<AnalysisRunner>());
         Runs = new RunService(Runner, Explorer, Settings, Paths, L<RunService>());
-        AmiActions = new AmiActions(Session, Runs, Locator, L<AmiActions>());
+        AmiActions = new AmiActions(Runner, Locator);
 
         AflCatalog = new AflCatalog();
         Linter = new AflLinter(AflCatalog);
         Studio = new StudioDatabase(Paths);
         Llm = new ResponsesLlmClient(Endpoints, Auth, L<ResponsesLlmClient>());
-        Usage = new UsageService(Api, Auth);
+        Usage = new UsageService(Endpoints, Auth);
         Knowledge = new KnowledgeBase();
-        Agent = new StudioAgent(Llm, Studio, Runs, Linter, AflCatalog, Catalog, Explorer, Settings, Usage, L<StudioAgent>());
+        Agent = new StudioAgent(Studio, Llm, new AgentTools(Studio, Linter, AflCatalog, Knowledge, Explorer, Catalog, Settings, Runs, AmiActions),
+            Auth, Settings, L<StudioAgent>());
 
         License = new LicenseService(Registry);
         Legacy = new MetaKit5(Registry, L<MetaKit5>());
@@ -184,8 +185,7 @@ public sealed class AppHost : INotifier, IDisposable
         Runs.Progress += p => Bridge.Emit("runs.progress", p);
         Runs.Completed += s => Bridge.Emit("runs.completed", s);
         Updates.Changed += s => Bridge.Emit("app.updateStatus", s);
-        Agent.Event += e => Bridge.Emit("ai.stream", e);
-        Usage.Changed += u => Bridge.Emit("ai.usage", u);
+        Agent.Stream += e => Bridge.Emit("ai.stream", e);
         Settings.Changed += (before, after) =>
         {
             Bridge.Emit("settings.changed", after);

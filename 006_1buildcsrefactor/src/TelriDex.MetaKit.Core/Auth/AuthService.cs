@@ -112,7 +112,7 @@ public sealed class AuthService
 
     /// <summary>Loop-back + PKCE login. <paramref name="openBrowser"/> returns false if the browser cannot open.</summary>
     public async Task<AuthStateView> LoginWithBrowserAsync(
-        Func<Uri, bool> openBrowser, bool forceLogin, CancellationToken ct)
+        Func<Uri, bool> openBrowser, bool forceLogin, CancellationToken ct = default)
     {
         // The attempt cancels when the host quits OR when the user hits "Huỷ" on an overlay.
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(ct);

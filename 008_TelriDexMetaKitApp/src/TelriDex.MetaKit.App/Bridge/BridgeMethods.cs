@@ -17,7 +17,6 @@ using TelriDex.MetaKit.AmiBroker.Templates;
 using TelriDex.MetaKit.App.Services;
 using TelriDex.MetaKit.App.Shell;
 using TelriDex.MetaKit.Contracts;
-using TelriDex.MetaKit.Contracts.Auth;
 using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core.Auth;
 using TelriDex.MetaKit.Core.Common;
