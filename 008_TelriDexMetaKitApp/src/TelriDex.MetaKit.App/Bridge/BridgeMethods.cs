@@ -13,7 +13,6 @@ using TelriDex.MetaKit.Afl.Analysis;
 using TelriDex.MetaKit.Afl.Catalog;
 using TelriDex.MetaKit.AmiBroker;
 using TelriDex.MetaKit.AmiBroker.Runs;
-using TelriDex.MetaKit.AmiBroker.Templates;
 using TelriDex.MetaKit.App.Services;
 using TelriDex.MetaKit.App.Shell;
 using TelriDex.MetaKit.Contracts;
