@@ -13,11 +13,9 @@ using TelriDex.MetaKit.Afl.Analysis;
 using TelriDex.MetaKit.Afl.Catalog;
 using TelriDex.MetaKit.AmiBroker;
 using TelriDex.MetaKit.AmiBroker.Runs;
-using TelriDex.MetaKit.AmiBroker.Templates;
 using TelriDex.MetaKit.App.Services;
 using TelriDex.MetaKit.App.Shell;
 using TelriDex.MetaKit.Contracts;
-using TelriDex.MetaKit.Contracts.Auth;
 using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core.Auth;
 using TelriDex.MetaKit.Core.Common;
@@ -358,7 +356,7 @@ public static class BridgeMethods
     {
         nameof(DataKind.Tick) => DataKind.Tick,
         nameof(DataKind.Minute) => DataKind.Minute,
-        _ => DataKind.EndOfDay,
+        _ => DataKind.EOD,
     };
 
     private static CustomIndexDto ToDto(CustomIndex i) => new()
