@@ -181,7 +181,13 @@ public sealed class AppHost : INotifier, IDisposable
         Engine.SymbolWritten += BarsWatcher.OnSymbolWritten;
         Realtime.StateChanged += _ => _app.Dispatcher.InvokeAsync(EmitStatus);
         Catalog.Changed += () => Bridge.Emit("data.symbolsChanged", null);
-        Indices.Changed += () => Bridge.Emit("indices.changed", null);
+        Indices.Changed += () =>
+        {
+            // Danh mục (tìm mã, symbols.json của plugin) thấy ngay chỉ số vừa lưu/xoá, như engine làm khi tải danh mục.
+            Catalog.SetCustomIndices(Indices.List());
+            if (Engine.IsRunning && Engine.DataDir is { } dir) Catalog.Persist(dir);
+            Bridge.Emit("indices.changed", null);
+        };
         Runs.Progress += p => Bridge.Emit("runs.progress", p);
         Runs.Completed += s => Bridge.Emit("runs.completed", s);
         Updates.Changed += s => Bridge.Emit("app.updateStatus", s);
