@@ -2,6 +2,7 @@
 // AmiPluginsBaseUrl (TelriDex.dll, x64/TelriDex.dll) and AmiScriptsBaseUrl (Formulas.zip, x64/Formulas.zip).
 // TelriDex.dll here is NOT the AFL function plugin: it is a placeholder payload that says so, carrying only
 // the "MZ" mark and the size the installer checks. Formulas.zip is built in memory from AFL files composed below.
+// The update feed (UpdateFeedUrl) announces the version the caller names in its User-Agent: there is no newer installer here.
 using System.IO.Compression;
 using System.Text;
 
@@ -17,6 +18,10 @@ public static class Downloads
         app.MapGet("/downloads/amibroker/scripts/{**file}", (string file) => file is "Formulas.zip" or "x64/Formulas.zip"
             ? Results.File(FormulasZip(Bitness(file)), "application/zip", "Formulas.zip")
             : Results.NotFound());
+        app.MapGet("/updates/metakit6/latest.json", (HttpRequest req) =>
+            req.Headers.UserAgent.ToString().Split(' ').FirstOrDefault(p => p.StartsWith("TelriDex-MetaKit/")) is { } agent
+                ? Results.Json(new { version = agent["TelriDex-MetaKit/".Length..], url = "MetaKit6-Setup.exe", sha256 = "", size = 0 })
+                : Results.BadRequest());
     }
 
     private static int Bitness(string file) => file.StartsWith("x64/", StringComparison.Ordinal) ? 64 : 32;
