@@ -1,4 +1,7 @@
+using TelriDex.MetaKit.AI.Knowledge;
 using TelriDex.MetaKit.AI.Studio;
+using TelriDex.MetaKit.Afl.Analysis;
+using TelriDex.MetaKit.Afl.Catalog;
 using TelriDex.MetaKit.Core.Common;
 using TelriDex.MetaKit.Tests.Core;
 
@@ -85,5 +88,18 @@ public class StudioDatabaseTests
         Assert.Null(db.GetStrategy(s.Id));
         Assert.Null(db.GetConversation(conversation.Id, false)!.StrategyId);
         Assert.Equal(2, db.ListStrategies(_ => null).Count);
+    }
+
+    [Fact]
+    public void Library_indicators_lint_without_errors_and_suggestions_are_offered()
+    {
+        var knowledge = new KnowledgeBase();
+        var linter = new AflLinter(new AflCatalog());
+        foreach (var (key, (_, code)) in knowledge.Indicators)
+        {
+            var lint = linter.Lint(code, "indicator");
+            Assert.False(lint.HasErrors, key + ": " + lint.ToAgentReport());
+        }
+        Assert.All(knowledge.Suggestions, s => Assert.True(PurposeClassifier.IsValid(s.Purpose) && s.Prompt.Length > 0));
     }
 }
