@@ -97,9 +97,10 @@ public sealed class EngineHost : IAsyncDisposable
     /// <summary>Waits until the first sync has downloaded and written everything.</summary>
     public async Task WaitSyncedAsync()
     {
-        await Until(() => Engine.GetStatus() is { Engine: "running", InitialSyncInProgress: false, Downloading: null, WritingSymbol: null, Waiting.Count: 0 } s
-                          && s.Queue.All(q => q.Eod + q.Tick + q.Minute == 0) && Api.Requests.Count > 0, "first sync");
-        await Task.Delay(300); // the last dequeued items are being written
+        // Idle for a whole second: the writers share one WritingSymbol field, so one idle look is not enough.
+        int idle = 0;
+        await Until(() => (idle = Engine.GetStatus() is { Engine: "running", InitialSyncInProgress: false, Downloading: null, WritingSymbol: null, Waiting.Count: 0 } s
+                          && s.Queue.All(q => q.Eod + q.Tick + q.Minute == 0) && Api.Requests.Count > 0 ? idle + 1 : 0) >= 10, "first sync");
     }
 
     public static async Task Until(Func<bool> done, string what, int seconds = 60)
