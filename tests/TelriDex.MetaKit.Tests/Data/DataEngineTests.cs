@@ -110,3 +110,38 @@ public sealed class DataEngineTests(StubServerFixture server) : IClassFixture<St
         }
     }
 }
+
+public sealed class EngineReloadTests(BusyStubServerFixture server) : IClassFixture<BusyStubServerFixture>
+{
+    [Fact]
+    public async Task Types_switched_off_and_on_and_repeated_reloads_while_writers_run_keep_writing()
+    {
+        var root = DataTestKit.TempDir();
+        var host = EngineHost.Create(root, server.Endpoints, await server.LoggedInAuthAsync(Path.Combine(root, "auth")));
+        await host.Engine.StartAsync();
+        await host.WaitSyncedAsync();
+        var acb = host.Dat(DataKind.EOD, "stock", "ACB");
+        // A deadlock blocks GetStatus too, so the run is bounded from outside (a deadlocked engine is left behind).
+        await Task.Run(async () =>
+        {
+            for (var i = 0; i < 200; i++)
+            {
+                if (i % 10 == 0)
+                {
+                    await host.Engine.ApplySettingsAsync(host.Settings.Current, host.Settings.Update(s => s.SymbolTypes["index"] = false));
+                    await host.Engine.ApplySettingsAsync(host.Settings.Current, host.Settings.Update(s => s.SymbolTypes["index"] = true));
+                }
+
+                var asked = host.Api.Requests.Count;
+                host.Engine.ReloadAll();
+                await EngineHost.Until(() => host.Api.Requests.Count > asked + 1, "downloads");
+            }
+
+            File.Delete(acb);
+            host.Engine.ReloadAll();
+            await host.WaitSyncedAsync();
+        }).WaitAsync(TimeSpan.FromMinutes(3));
+        Assert.NotEmpty(AmiDatReader.TryReadQuotes(acb, 1000));
+        await host.DisposeAsync();
+    }
+}

@@ -21,15 +21,17 @@ using TelriDex.Stubs.Server;
 namespace TelriDex.MetaKit.Tests.Data;
 
 /// <summary>The stub TelriDex server, in process on a free loopback port, and a token from its sign-in flow.</summary>
-public sealed class StubServerFixture : IAsyncLifetime
+public class StubServerFixture : IAsyncLifetime
 {
+    protected virtual string PushSeconds => "0.5";
+
     private WebApplication? _app;
     public string Origin { get; private set; } = "";
     public TelriDexEndpoints Endpoints => TelriDexEndpoints.ForServer(Origin);
 
     public async Task InitializeAsync()
     {
-        _app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--PushSeconds", "0.5"]);
+        _app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--PushSeconds", PushSeconds]);
         await _app.StartAsync();
         Origin = _app.Urls.First();
     }
@@ -64,6 +66,12 @@ public sealed class StubServerFixture : IAsyncLifetime
     {
         if (_app is not null) await _app.DisposeAsync();
     }
+}
+
+/// <summary>The stub server pushing realtime quotes every 20 ms: the write queue is never still.</summary>
+public sealed class BusyStubServerFixture : StubServerFixture
+{
+    protected override string PushSeconds => "0.005";
 }
 
 /// <summary>The services the app joins around a DataEngine.</summary>

@@ -22,9 +22,7 @@ public sealed class MetaStockTests(StubServerFixture server) : IClassFixture<Stu
         var root = DataTestKit.TempDir();
         await using var host = EngineHost.Create(root, server.Endpoints, await server.LoggedInAuthAsync(Path.Combine(root, "auth")), s => s.UpdateMetaStock = true);
         await host.Engine.StartAsync();
-        await BridgeState(host, "ready");
-        host.Engine.ReloadAll(); // everything again, now that the bridge takes it
-        await host.WaitSyncedAsync();
+        await host.WaitSyncedAsync(); // the first download waits for the bridge
         var tick = host.Dat(DataKind.Tick, "stock", "FPT");
         var ticks = AmiDatReader.TryReadQuotes(tick, 100_000).Count;
         await EngineHost.Until(() => AmiDatReader.TryReadQuotes(tick, 100_000).Count > ticks + 1, "realtime ticks", 40);
@@ -54,8 +52,10 @@ public sealed class MetaStockTests(StubServerFixture server) : IClassFixture<Stu
         await host.Engine.ApplySettingsAsync(on, off);
         Assert.Empty(Bridges());
         Assert.Equal("off", host.Engine.GetStatus().MetaStock.State);
+        Directory.Delete(ms, true);
         await host.Engine.ApplySettingsAsync(off, host.Settings.Update(s => s.UpdateMetaStock = true));
-        await BridgeState(host, "ready");
+        await host.WaitSyncedAsync(); // switched on in a running engine: the reload reaches the bridge whole
+        Assert.Equal(Rows(host.Dat(DataKind.EOD, "stock", "ACB")).Count, Stored(ms, "stock", "EOD", "ACB").Count);
         foreach (var bridge in Bridges()) bridge.Kill();
         await BridgeState(host, "error");
         Assert.StartsWith("Mất kết nối cầu nối MetaStock: ", host.Engine.GetStatus().MetaStock.Message);

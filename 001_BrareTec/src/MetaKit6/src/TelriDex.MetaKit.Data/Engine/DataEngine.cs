@@ -162,7 +162,7 @@ public sealed class DataEngine : IAsyncDisposable
             _loops.Add(Task.Run(() => SaveLoopAsync(ct), ct));
             _loops.Add(Task.Run(() => _sessionGuard.RunAsync(
                 message => SessionKicked?.Invoke(message), ct), ct));
-            if (_current.UpdateMetaStock) _ = _metaStock.StartAsync(DataPaths.MetaStockDir(dataDir), ct);
+            if (_current.UpdateMetaStock) await _metaStock.StartAsync(DataPaths.MetaStockDir(dataDir), ct);
 
             // Danh mục: await; coordinator tự thử lại mỗi 5s nếu chưa ready.
             // RequestFullDownload chỉ enqueue → không block.
@@ -269,7 +269,7 @@ public sealed class DataEngine : IAsyncDisposable
         }
 
         if (!before.UpdateMetaStock && after.UpdateMetaStock && _dataDir is { } d)
-            _ = _metaStock.StartAsync(DataPaths.MetaStockDir(d), _cts.Token);
+            await _metaStock.StartAsync(DataPaths.MetaStockDir(d), _cts.Token);
         else if (before.UpdateMetaStock && !after.UpdateMetaStock)
             await _metaStock.StopAsync();
 
@@ -559,11 +559,11 @@ public sealed class DataEngine : IAsyncDisposable
         }
         finally
         {
+            if (quotes is { Count: > 0 })
+                _queue.Enqueue(new QuoteBatch { Kind = kind, Overwrite = false, Quotes = quotes, SymbolType = type });
             lock (_status)
             {
                 _downloading = null;
-                if (quotes is { Count: > 0 })
-                    _queue.Enqueue(new QuoteBatch { Kind = kind, Overwrite = false, Quotes = quotes, SymbolType = type });
                 if (result) _waiting.Remove(key);
             }
 
