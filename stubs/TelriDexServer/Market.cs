@@ -33,7 +33,9 @@ public sealed class Market
          + "stock|SHB|Ngân hàng TMCP Sài Gòn – Hà Nội|HNX|8355;stock|PVS|Tổng Công ty Dịch vụ Kỹ thuật Dầu khí|HNX|0573;"
          + "stock|DGW|Công ty Cổ phần Thế Giới Số|HOSE|9533;stock|VCB|Ngân hàng TMCP Ngoại thương Việt Nam|HOSE|8355;"
          + "index|VNINDEX|Chỉ số VN-Index|HOSE|;index|VN30|Chỉ số VN30|HOSE|;index|HNXINDEX|Chỉ số HNX-Index|HNX|;"
-         + "industry|ICB8300|Ngân hàng|HOSE|8300;industry|ICB9500|Công nghệ thông tin|HOSE|9500;industry|ICB1700|Tài nguyên cơ bản|HOSE|1700")
+         + "industry|8000|Tài chính|HOSE|8000;industry|8350|Ngân hàng|HOSE|8350;industry|9000|Công nghệ|HOSE|9000;"
+         + "industry|9530|Phần mềm và dịch vụ máy tính|HOSE|9530;industry|1000|Nguyên vật liệu|HOSE|1000;"
+         + "industry|1750|Kim loại công nghiệp|HOSE|1750")
         .Split(';').Select(s => s.Split('|'))
         .Select(p => new SymbolItem { Type = p[0], Symbol = p[1], Name = p[2], Exchange = p[3], ICBIndustry = p[4] })
         .ToList();

@@ -59,4 +59,25 @@ public class RunServiceTests
         Assert.Equal(7, chart.Trades.Count);
         Assert.Equal(["buy", "sell"], chart.Signals.Take(2).Select(s => s.Kind));
     }
+
+    [Fact]
+    public void Exploration_read_back_from_result_json_gives_the_symbol_chart_its_signals()
+    {
+        var host = new AmiHost();
+        var export = Path.Combine(host.Root, "export.csv");
+        File.WriteAllText(export, """
+            Ticker,Date/Time,FA_Ticker,FA_DateNum,FA_TimeNum,FA_Close,FA_Buy,FA_Sell
+            FPT,27/12/2024,FPT,1241227,0,135.2000,1,0
+            FPT,26/12/2024,FPT,1241226,0,133.9000,0,1
+            SHS,27/12/2024,SHS,1241227,0,14.1000,1,0
+
+            """);
+        var summary = new RunSummaryModel { Id = "20250102-090000-fedcba", Mode = "explore", Status = "completed", StartedAt = "2025-01-02T09:00:00" };
+        var exploration = ExplorationBuilder.Build(CsvUtil.Read(export, "FA_Ticker", "Ticker", "Symbol"), host.Catalog);
+        AtomicFile.WriteJson(Path.Combine(host.Paths.RunDir(summary.Id), "result.json"),
+            new RunResultModel { Summary = summary, Exploration = exploration }, JsonDefaults.Web);
+
+        var chart = host.NewRunService().SymbolChart(summary.Id, "FPT");
+        Assert.Equal([(20241227, "buy"), (20241226, "sell")], chart.Signals.Select(s => (s.D, s.Kind)));
+    }
 }

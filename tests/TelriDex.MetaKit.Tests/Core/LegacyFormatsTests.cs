@@ -26,7 +26,7 @@ public class LegacyFormatsTests
     public void Reads_user_indices_symbols_and_types()
     {
         var index = Assert.Single(LegacyFormats.ReadUserIndices(Write(UserIndices)));
-        Assert.Equal(("7d1c", "BANKS", "Ngân hàng"), (index.ID, index.Symbol, index.Name));
+        Assert.Equal(("7d1c", "^BANK", "Ngân hàng"), (index.ID, index.Symbol, index.Name));
         Assert.Equal(["VCB", "BID"], index.SymbolsInIndex);
 
         var symbol = Assert.Single(LegacyFormats.ReadSymbols(Write(Symbols))); // the entry without a symbol is dropped
@@ -84,14 +84,14 @@ public class LegacyFormatsTests
         "AOnWNAHwSQIAZmbAQjMzvkIAAMFCmpm9QiCylkkAAAAACw==";
 
     // MetaKit 5 UserIndices graph, serialized once by BinaryFormatter (Mono) in a throwaway program.
-    const string UserIndices =
+    internal const string UserIndices =
         "AAEAAAD/////AQAAAAAAAAAMAgAAAD5NZXRhS2l0LCBWZXJzaW9uPTAuMC4wLjAsIEN1bHR1cmU9bmV1dHJhbCwgUHVibGljS2V5VG9rZW49bn" +
         "VsbAQBAAAAf1N5c3RlbS5Db2xsZWN0aW9ucy5HZW5lcmljLkxpc3RgMVtbTWV0YUtpdC5FbnRpdGllcy5Vc2VySW5kZXgsIE1ldGFLaXQsIFZl" +
         "cnNpb249MC4wLjAuMCwgQ3VsdHVyZT1uZXV0cmFsLCBQdWJsaWNLZXlUb2tlbj1udWxsXV0DAAAABl9pdGVtcwVfc2l6ZQhfdmVyc2lvbgQAAB" +
         "xNZXRhS2l0LkVudGl0aWVzLlVzZXJJbmRleFtdAgAAAAgICQMAAAABAAAAAQAAAAcDAAAAAAEAAAAEAAAABBpNZXRhS2l0LkVudGl0aWVzLlVz" +
         "ZXJJbmRleAIAAAAJBAAAAA0DBQQAAAAaTWV0YUtpdC5FbnRpdGllcy5Vc2VySW5kZXgEAAAAEzxJRD5rX19CYWNraW5nRmllbGQXPFN5bWJvbD" +
         "5rX19CYWNraW5nRmllbGQVPE5hbWU+a19fQmFja2luZ0ZpZWxkHzxTeW1ib2xzSW5JbmRleD5rX19CYWNraW5nRmllbGQBAQEGAgAAAAYFAAAA" +
-        "BDdkMWMGBgAAAAVCQU5LUwYHAAAAC05nw6JuIGjDoG5nCQgAAAARCAAAAAIAAAAGCQAAAANWQ0IGCgAAAANCSUQL";
+        "BDdkMWMGBgAAAAVeQkFOSwYHAAAAC05nw6JuIGjDoG5nCQgAAAARCAAAAAIAAAAGCQAAAANWQ0IGCgAAAANCSUQL";
 
     // MetaKit 5 Symbols graph, serialized once by BinaryFormatter (Mono) in a throwaway program.
     internal const string Symbols =

@@ -25,7 +25,7 @@ public sealed class DataEngineTests(StubServerFixture server) : IClassFixture<St
             var eod = AmiDatReader.TryReadQuotes(host.Dat(DataKind.EOD, "stock", "ACB"), 1000);
             Assert.True(eod.Count > 100);
             Assert.Equal(eod.OrderBy(q => q.Date).Select(q => q.Date), eod.Select(q => q.Date));
-            Assert.NotEmpty(AmiDatReader.TryReadQuotes(host.Dat(DataKind.EOD, "industry", "ICB8300"), 10));
+            Assert.NotEmpty(AmiDatReader.TryReadQuotes(host.Dat(DataKind.EOD, "industry", "8350"), 10));
             Assert.NotEmpty(AmiDatReader.TryReadQuotes(host.Dat(DataKind.Minute, "index", "VN30"), 10));
             Assert.False(Directory.Exists(DataPaths.KindDir(host.DataDir, DataKind.Tick, "industry")));
             foreach (var file in new[] { "symbols.json", "types.json" })

@@ -28,10 +28,11 @@ public sealed class CustomIndexService
 
     public void Load(string dataDir)
     {
+        string file = DataPaths.Extra(dataDir, "userIndices.json");
+        bool fresh = !File.Exists(file);
         lock (_gate)
         {
             _dataDir = dataDir;
-            string file = DataPaths.Extra(dataDir, "userIndices.json");
             try
             {
                 _indices = AtomicFile.ReadJson<List<CustomIndex>>(file, JsonDefaults.Pascal) ?? FallbackDat(dataDir);
@@ -42,6 +43,7 @@ public sealed class CustomIndexService
                 _indices = new List<CustomIndex>();
             }
         }
+        if (fresh && File.Exists(file)) Changed?.Invoke(); // chỉ số MetaKit 5 vừa chuyển sang, như sau Save
     }
 
     private List<CustomIndex> FallbackDat(string dataDir)

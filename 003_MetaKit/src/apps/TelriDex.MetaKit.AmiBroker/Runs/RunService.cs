@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
+using System.Text.Json;
 using TelriDex.MetaKit.Contracts;
 using TelriDex.MetaKit.Contracts.Storage;
 using TelriDex.MetaKit.Core;
@@ -377,19 +378,24 @@ public sealed class RunService
             var e = r.Exploration;
             var buyIdx = e.Columns.FindIndex(c => c.Key == "buy");
             var sellIdx = e.Columns.FindIndex(c => c.Key == "sell");
-            foreach (var row in e.Rows.Where(rw => rw[e.SymbolColumn] as string == symbol))
+            foreach (var row in e.Rows.Where(rw => CellText(rw[e.SymbolColumn]) == symbol))
             {
                 if (e.DateColumn is not { } dc) continue;
-                if (row[dc] is not int d) continue;
+                if (CellInt(row[dc]) is not int d) continue;
                 var bi = m.Bars.Date.IndexOf(d);
                 var price = bi >= 0 ? m.Bars.Close[bi] : 0f;
-                var isSell = sellIdx >= 0 && row[sellIdx] is double sv && sv > 0;
-                var isBuy = buyIdx < 0 || (row[buyIdx] is double bv && bv > 0);
+                var isSell = sellIdx >= 0 && CellNumber(row[sellIdx]) is double sv && sv > 0;
+                var isBuy = buyIdx < 0 || (CellNumber(row[buyIdx]) is double bv && bv > 0);
                 m.Signals.Add(new SignalModel { D = d, Kind = isSell && !isBuy ? "sell" : "buy", Price = price });
             }
         }
         return m;
     }
+
+    // Ô của lượt chạy đọc lại từ result.json là JsonElement; lượt vừa chạy giữ string/int/double.
+    private static string? CellText(object? v) => v is JsonElement { ValueKind: JsonValueKind.String } j ? j.GetString() : v as string;
+    private static int? CellInt(object? v) => v is JsonElement { ValueKind: JsonValueKind.Number } j && j.TryGetInt32(out var i) ? i : v as int?;
+    private static double? CellNumber(object? v) => v is JsonElement { ValueKind: JsonValueKind.Number } j ? j.GetDouble() : v as double?;
 
     // ---- exports ----
 

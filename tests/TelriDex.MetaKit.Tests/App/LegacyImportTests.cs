@@ -1,0 +1,42 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using TelriDex.MetaKit.App.Services;
+using TelriDex.MetaKit.Contracts.Integration;
+using TelriDex.MetaKit.Contracts.Storage;
+using TelriDex.MetaKit.Core.Common;
+using TelriDex.MetaKit.Core.Integration;
+using TelriDex.MetaKit.Core.Legacy;
+using TelriDex.MetaKit.Core.Settings;
+using TelriDex.MetaKit.Data.Indices;
+using TelriDex.MetaKit.Data.Storage;
+using TelriDex.MetaKit.Tests.Core;
+using TelriDex.MetaKit.Tests.Data;
+
+namespace TelriDex.MetaKit.Tests.App;
+
+/// <summary>legacy.import on a fresh MetaKit 6: MetaKit 6 adopts MetaKit 5's data folder and its custom indices.</summary>
+public sealed class LegacyImportTests
+{
+    [Fact]
+    public void Indices_that_arrive_with_MetaKit_5s_folder_are_counted_and_announced()
+    {
+        var root = DataTestKit.TempDir();
+        var legacyDir = Path.Combine(root, "metakit5");
+        Directory.CreateDirectory(Path.Combine(legacyDir, "Extra"));
+        File.WriteAllBytes(DataPaths.Extra(legacyDir, DataPaths.UserIndicesLegacy), Convert.FromBase64String(LegacyFormatsTests.UserIndices));
+        var registry = new RegistryStore { Values = new() { [MetaKitRegistry.DataDir] = legacyDir } };
+        var paths = new AppPaths(Path.Combine(root, "app"));
+        var settings = new SettingsStore(paths, NullLogger<SettingsStore>.Instance);
+        var indices = new CustomIndexService(new AmiDataStore(NullLogger<AmiDataStore>.Instance),
+            new MetaStockSink(NullLogger<MetaStockSink>.Instance), NullLogger<CustomIndexService>.Instance);
+        var announced = 0;
+        indices.Changed += () => announced++;   // AppHost: the symbol catalog and the page (indices.changed) learn of them
+
+        var result = new LegacyImport(new MetaKit5(registry, NullLogger<MetaKit5>.Instance), registry, settings, indices, paths,
+            NullLogger.Instance).Import();
+
+        Assert.Equal(legacyDir, settings.Current.DataDir);
+        Assert.Equal("^BANK", Assert.Single(indices.List()).Symbol);
+        Assert.Equal((1, "Đã chuyển thiết lập và 1 chỉ số tự tạo từ MetaKit 5."), (result.IndicesImported, result.Message));
+        Assert.Equal(1, announced);
+    }
+}
