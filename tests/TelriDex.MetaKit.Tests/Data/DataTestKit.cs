@@ -68,7 +68,7 @@ public class StubServerFixture : IAsyncLifetime
     }
 }
 
-/// <summary>The stub server pushing realtime quotes every 20 ms: the write queue is never still.</summary>
+/// <summary>The stub server pushing realtime quotes every 5 ms: the write queue is never still.</summary>
 public sealed class BusyStubServerFixture : StubServerFixture
 {
     protected override string PushSeconds => "0.005";
