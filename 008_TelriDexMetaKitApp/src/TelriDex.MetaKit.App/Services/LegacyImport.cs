@@ -59,10 +59,10 @@ public sealed class LegacyImport
         var file = legacyDir is null ? null : DataPaths.Extra(legacyDir, DataPaths.UserIndicesLegacy);
         if (file is not null && File.Exists(file) && !string.IsNullOrWhiteSpace(settings.DataDir))
         {
-            var before = _indices.List().Select(i => i.Symbol).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var fresh = !File.Exists(DataPaths.Extra(settings.DataDir, DataPaths.UserIndicesJson));
             _indices.Load(settings.DataDir);   // cùng thư mục và chưa có userIndices.json: Load đã tự chuyển
             var have = _indices.List().Select(i => i.Symbol).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            count = have.Count(s => !before.Contains(s));
+            if (fresh) count = have.Count;
             foreach (var index in LegacyFormats.ReadUserIndices(file))
             {
                 if (have.Contains("^" + index.Symbol.TrimStart('^'))) continue;
