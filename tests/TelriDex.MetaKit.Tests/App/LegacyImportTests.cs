@@ -35,13 +35,7 @@ public sealed class LegacyImportTests
     [Fact]
     public void MetaKit_6s_own_indices_are_not_counted_as_imported()
     {
-        var (_, settings, indices, import) = Setup(dataDir =>
-        {
-            var own = new CustomIndexService(new AmiDataStore(NullLogger<AmiDataStore>.Instance),
-                new MetaStockSink(NullLogger<MetaStockSink>.Instance), NullLogger<CustomIndexService>.Instance);
-            own.Load(dataDir);
-            own.Save(new CustomIndex { Symbol = "VNBANK", SymbolsInIndex = ["VCB"] }, new HashSet<string>());
-        });
+        var (_, settings, indices, import) = Setup("VNBANK");
 
         var result = import.Import();   // not signed in: the engine has not loaded the folder yet
 
@@ -49,10 +43,10 @@ public sealed class LegacyImportTests
         Assert.Equal((1, "Đã chuyển thiết lập và 1 chỉ số tự tạo từ MetaKit 5."), (result.IndicesImported, result.Message));
     }
 
-    /// <summary>MetaKit 5 (registry DataDir, Extra/userIndices.dat with ^BANK); with <paramref name="ownFolder"/>,
-    /// MetaKit 6 already has its own data folder, which the action fills.</summary>
+    /// <summary>MetaKit 5 (registry DataDir, Extra/userIndices.dat with ^BANK); with <paramref name="ownIndex"/>,
+    /// MetaKit 6 already has its own data folder, whose userIndices.json holds that index.</summary>
     private static (string LegacyDir, SettingsStore Settings, CustomIndexService Indices, LegacyImport Import)
-        Setup(Action<string>? ownFolder)
+        Setup(string? ownIndex)
     {
         var root = DataTestKit.TempDir();
         var legacyDir = Path.Combine(root, "metakit5");
@@ -61,15 +55,19 @@ public sealed class LegacyImportTests
         var registry = new RegistryStore { Values = new() { [MetaKitRegistry.DataDir] = legacyDir } };
         var paths = new AppPaths(Path.Combine(root, "app"));
         var settings = new SettingsStore(paths, NullLogger<SettingsStore>.Instance);
-        if (ownFolder is not null)
+        if (ownIndex is not null)
         {
             var dataDir = Path.Combine(root, "metakit6");
-            ownFolder(dataDir);
+            var own = NewIndices();
+            own.Load(dataDir);
+            own.Save(new CustomIndex { Symbol = ownIndex, SymbolsInIndex = ["VCB"] }, new HashSet<string>());
             settings.Update(s => s.DataDir = dataDir);
         }
-        var indices = new CustomIndexService(new AmiDataStore(NullLogger<AmiDataStore>.Instance),
-            new MetaStockSink(NullLogger<MetaStockSink>.Instance), NullLogger<CustomIndexService>.Instance);
+        var indices = NewIndices();
         return (legacyDir, settings, indices, new LegacyImport(new MetaKit5(registry, NullLogger<MetaKit5>.Instance), registry,
             settings, indices, paths, NullLogger.Instance));
     }
+
+    private static CustomIndexService NewIndices() => new(new AmiDataStore(NullLogger<AmiDataStore>.Instance),
+        new MetaStockSink(NullLogger<MetaStockSink>.Instance), NullLogger<CustomIndexService>.Instance);
 }
