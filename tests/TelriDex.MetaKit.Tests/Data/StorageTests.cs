@@ -96,6 +96,10 @@ public sealed class StorageTests
         Assert.Equal(700f, index[0].Close, 0.01f);
         Assert.Equal(800f, index[1].Close, 0.01f);
         Assert.NotEmpty(reports);
+
+        // History that starts before the base date: the base value stands at the base date.
+        var early = CustomIndexCalculator.CalculateIndex(new() { [20231229] = [Bar(20231229, 5, 0, 1)], [20240102] = [Bar(20240102, 10, 0, 1)] }, 700, 20240101, saved);
+        Assert.Equal(700f, early[20240102].Close, 0.01f);
     }
 
     private sealed class SyncProgress(Action<IndexProgressView> report) : IProgress<IndexProgressView>

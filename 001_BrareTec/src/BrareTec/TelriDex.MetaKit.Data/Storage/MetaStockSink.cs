@@ -98,6 +98,12 @@ public sealed class MetaStockSink : IAsyncDisposable
             await StopCoreAsync();
             return false;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            State = "off";
+            await StopCoreAsync();
+            throw;
+        }
         finally
         {
             _gate.Release();
@@ -144,6 +150,13 @@ public sealed class MetaStockSink : IAsyncDisposable
             Message = "Mất kết nối cầu nối MetaStock: " + ex.Message;
             await StopCoreAsync();
             return false;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // Lời đáp còn treo trên pipe: bỏ kết nối để lệnh sau không đọc nhầm lời đáp cũ.
+            State = "off";
+            await StopCoreAsync();
+            throw;
         }
         finally
         {

@@ -11,7 +11,7 @@ public static class CustomIndexCalculator
     public static Dictionary<int, Quote> CalculateIndex(
         Dictionary<int, List<Quote>> quotes, float baseIndexValue, int baseIndexDate, CustomIndex index)
     {
-        var dates = new List<int>(quotes.Keys);
+        var dates = new List<int>(quotes.Keys.Where(d => d >= baseIndexDate));
         dates.Sort();
         var result = new Dictionary<int, Quote>();
         if (dates.Count == 0) return result;

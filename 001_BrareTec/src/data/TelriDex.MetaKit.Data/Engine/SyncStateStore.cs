@@ -170,13 +170,13 @@ public sealed class SyncStateStore
         {
             try
             {
+                _dirty = false;
                 var snap = new Snapshot
                 {
                     SavedAtUtc = DateTime.UtcNow,
                     LastUpdated = new(_lastUpdated, StringComparer.Ordinal),
                     LastAdjustedDate = new(_lastAdjusted, StringComparer.Ordinal),
                 };
-                _dirty = false;
                 var path = DataPaths.Extra(dir, "syncState.json");
                 AtomicFile.WriteJson(path, snap, JsonDefaults.Web);
                 File.Copy(path, DataPaths.Extra(dir, "syncState.bak.json"), overwrite: true);

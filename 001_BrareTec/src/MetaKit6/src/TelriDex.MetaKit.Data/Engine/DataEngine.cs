@@ -169,7 +169,7 @@ public sealed class DataEngine : IAsyncDisposable
             await UpdateSymbolListAsync(ct);
             RequestFullDownload();
             _ = _realtime.ConnectAsync();
-            SetEngineState("running");
+            if (_engineState != "needsLogin") SetEngineState("running");
 
             _log.LogInformation("Data engine đã chạy với thư mục {Dir}", dataDir);
         }
@@ -466,7 +466,7 @@ public sealed class DataEngine : IAsyncDisposable
                 if (!_notifiedNotReady)
                 {
                     _notifiedNotReady = true;
-                    SetEngineState("running", "Chưa kết nối được với server, đang thử lại…");
+                    if (_engineState != "needsLogin") SetEngineState("running", "Chưa kết nối được với server, đang thử lại…");
                 }
 
                 await Task.Delay(TimeSpan.FromSeconds(5), ct);
@@ -811,6 +811,8 @@ public sealed class DataEngine : IAsyncDisposable
         var types = _catalog.MainTypes;
         var counts = _queue.CountsByTypeKind();
         var status = new DataStatusView();
+        List<string> processing;
+        lock (_processingAdjusted) processing = _processingAdjusted.Keys.ToList();
 
         lock (_status)
         {
@@ -824,7 +826,7 @@ public sealed class DataEngine : IAsyncDisposable
             status.Adjusted = new AdjustedStatusView
             {
                 LastCheckAt = _lastAdjustedCheck?.ToString("o"),
-                Processing = _processingAdjusted.Keys.ToList(),
+                Processing = processing,
             };
         }
 
