@@ -30,7 +30,7 @@ namespace MetaKit.AmiPlugin.Tests
             using (var data = Standard())
             {
                 data.WriteBars(DataKind.EOD, "index", "VNINDEX", Bar(20240103, 0, 1210), Bar(20240102, 0, 1200));
-                data.WriteBars(DataKind.Tick, "index", "VNINDEX", Bar(20240103, 91501, 1205), Bar(20240103, 91502, 1206));
+                data.WriteBars(DataKind.Tick, "index", "VNINDEX", Bar(20240103, 91502, 1206), Bar(20240103, 91501, 1205));
                 data.WriteBars(DataKind.Minute, "index", "VNINDEX", Bar(20240103, 91500, 1203), Bar(20240103, 91600, 1204), Bar(20240103, 91700, 1207));
                 data.WriteBars(DataKind.EOD, "stock", "FPT", Bar(20240102, 0, 95));
                 AmiBroker.LoadDatabase();
@@ -40,6 +40,7 @@ namespace MetaKit.AmiPlugin.Tests
                 Assert.Equal("2024-01-03 00:00:00", AmiBroker.Date(daily[1].DateTime));
                 Assert.Equal(new[] { 1199f, 1202f, 1198f, 1000f }, new[] { daily[0].Open, daily[0].High, daily[0].Low, daily[0].Volume });
 
+                // Bars of one day reach AmiBroker in time order, whatever the file's order.
                 var ticks = AmiBroker.GetQuotes("vnindex", 1);
                 Assert.Equal(new[] { "2024-01-03 09:15:01", "2024-01-03 09:15:02" }, ticks.Select(q => AmiBroker.Date(q.DateTime)));
 

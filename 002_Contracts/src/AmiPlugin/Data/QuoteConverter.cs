@@ -11,7 +11,7 @@ namespace TelriDex.MetaKit.AmiPlugin.Data
         public static Quotation[] Convert(List<Quote> quotes)
         {
             if (quotes.Count == 0) return Array.Empty<Quotation>();
-            var ordered = quotes.OrderBy(q => q.Date).ToList();
+            var ordered = quotes.OrderBy(q => q.Date).ThenBy(q => q.Time).ToList();
             var result = new Quotation[ordered.Count];
             for (int i = 0; i < ordered.Count; i++)
             {

@@ -31,7 +31,7 @@ namespace TelriDex.MetaKit.AmiPlugin
         private static DataSource _dataSource;
         private static IntPtr _mainWnd = IntPtr.Zero;
         private static string _databasePath;
-        private static Thread _pump;
+        private static volatile Thread _pump;
         private static volatile bool _pumpStop;
         private static int _refreshRequested;
         // Ticker cuối cùng AmiBroker hỏi GetRecentInfo ⇒ dùng cho menu
@@ -134,8 +134,8 @@ namespace TelriDex.MetaKit.AmiPlugin
                 if (_pump != null) return;
                 _pumpStop = false;
                 var t = new Thread(PumpLoop) { IsBackground = true, Name = "MetaKit.RefreshPump" };
-                t.Start();
                 _pump = t;
+                t.Start();
             }
         }
 
@@ -155,7 +155,7 @@ namespace TelriDex.MetaKit.AmiPlugin
         private static void PumpLoop()
         {
             int tick = 0;
-            while (!_pumpStop)
+            while (!_pumpStop && _pump == Thread.CurrentThread)
             {
                 try
                 {
