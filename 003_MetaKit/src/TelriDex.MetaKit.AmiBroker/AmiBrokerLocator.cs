@@ -70,8 +70,10 @@ public sealed class AmiBrokerLocator(SettingsStore settings)
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             using var classes = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, view);
-            var clsid = classes.OpenSubKey(AmiBrokerSession.ProgId + @"\CLSID")?.GetValue(null) as string;
-            if (clsid != null && classes.OpenSubKey(@"CLSID\" + clsid + @"\LocalServer32")?.GetValue(null) is string server)
+            using var progId = classes.OpenSubKey(AmiBrokerSession.ProgId + @"\CLSID");
+            var clsid = progId?.GetValue(null) as string;
+            using var localServer = clsid != null ? classes.OpenSubKey(@"CLSID\" + clsid + @"\LocalServer32") : null;
+            if (localServer?.GetValue(null) is string server)
                 dirs.Add(Path.GetDirectoryName(server.Trim().Split(" /")[0].Trim('"'))!);
 
             using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
@@ -97,7 +99,7 @@ public sealed class AmiBrokerLocator(SettingsStore settings)
             Version = FileVersionInfo.GetVersionInfo(exe).FileVersion,
             AflPlugin = File.Exists(Path.Combine(dir, "Plugins", "TelriDex.dll")),
             Running = AmiBrokerProcesses.IsRunning(dir),
-            Preferred = preferred != null && string.Equals(Path.GetFullPath(preferred).TrimEnd('\\', '/'), dir, StringComparison.OrdinalIgnoreCase),
+            Preferred = !string.IsNullOrWhiteSpace(preferred) && string.Equals(Path.GetFullPath(preferred).TrimEnd('\\', '/'), dir, StringComparison.OrdinalIgnoreCase),
         };
 
         var plugin = Path.Combine(dir, "Plugins", "MetaKit.dll");

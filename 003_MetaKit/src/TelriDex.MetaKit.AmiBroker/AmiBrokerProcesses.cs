@@ -59,7 +59,10 @@ public static class AmiBrokerProcesses
             }
         }
 
-        if (await WaitForBackgroundExitAsync(amiDir, timeout)) return AmiCloseOutcome.Closed;
+        // The window takes a moment to go: wait for it within the timeout, then for the process to exit.
+        var until = DateTime.UtcNow + timeout;
+        while (HasOpenWindow(amiDir) && DateTime.UtcNow < until) await Task.Delay(200);
+        if (await WaitForBackgroundExitAsync(amiDir, until - DateTime.UtcNow)) return AmiCloseOutcome.Closed;
         return HasOpenWindow(amiDir) ? AmiCloseOutcome.WindowOpen : AmiCloseOutcome.ProcessHung;
     }
 

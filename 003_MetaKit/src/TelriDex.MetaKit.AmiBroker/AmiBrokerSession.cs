@@ -249,7 +249,10 @@ public sealed class AmiBrokerSession : IDisposable
                     throw new OperationCanceledException(ct);
                 }
                 if (DateTime.UtcNow - started > TimeSpan.FromHours(2))
+                {
+                    try { doc.Abort(); } catch { }
                     throw new TimeoutException("Phân tích chạy quá lâu.");
+                }
                 Thread.Sleep(300);
             }
 

@@ -21,6 +21,9 @@ public class InstallTests(StubServerFixture server) : IClassFixture<StubServerFi
 
         var before = host.Locator.FindInstalls().Single();
         Assert.Equal((host.AmiDir, 64, "outdated", true, false), (before.Path, before.Bitness, before.PluginStatus, before.Preferred, before.AflPlugin));
+        host.Settings.Update(s => s.Amibroker.PreferredPath = "");
+        Assert.False(new AmiBrokerLocator(host.Settings) { SearchDirs = [host.AmiDir] }.FindInstalls().Single().Preferred);
+        host.Settings.Update(s => s.Amibroker.PreferredPath = host.AmiDir);
 
         var installer = new PluginInstaller(server.Endpoints, NullLogger<PluginInstaller>.Instance);
         var dll = await installer.DownloadAflPluginAsync(64);

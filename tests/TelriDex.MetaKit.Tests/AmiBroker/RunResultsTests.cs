@@ -27,14 +27,17 @@ public class RunResultsTests
             FPT,27/12/2024,65.12,FPT,1241227,0,135.2000,1
             SHS,27/12/2024,61.40,SHS,1241227,0,14.1000,0
             FPT,26/12/2024,63.00,FPT,1241226,0,133.9000,0
+            SHS,"05/03/2024 10:00:00 AM","61,5",SHS,,0,14.0000,0
 
             """);
         var result = ExplorationBuilder.Build(CsvUtil.Read(export, "FA_Ticker", "Ticker", "Symbol"), host.Catalog);
 
         Assert.Equal(["symbol", "date", "c2", "buy"], result.Columns.Select(c => c.Key));
         Assert.Equal("number", result.Columns[2].Type);
-        Assert.Equal(3, result.Total);
+        Assert.Equal(4, result.Total);
         Assert.Equal(new object?[] { "FPT", 20241227, 65.12, 1.0 }, result.Rows[0]);
+        // Without FA_DateNum the date is read day first; a decimal comma is a decimal point.
+        Assert.Equal(new object?[] { "SHS", 20240305, 61.5, 0.0 }, result.Rows[3]);
         Assert.Equal([("HOSE", 1), ("HNX", 1)], result.ByExchange.Select(n => (n.Name, n.Count)));
         Assert.Equal([("Công nghệ", 1), ("ICB 8700", 1)], result.ByIndustry.Select(n => (n.Name, n.Count)).OrderBy(n => n.Item1));
         Assert.Equal(2, result.ByType.Single(t => t.Name == "Cổ phiếu").Count);
@@ -100,6 +103,16 @@ public class RunResultsTests
         Assert.Equal(r.Equity.Select(e => e.D / 100).Distinct().Count(), r.Monthly.Count);
         Assert.NotNull(r.Robustness!.MonteCarlo);
         Assert.Contains(r.Robustness.Checks, c => c.Id == "trades" && c.Status == "warn");
+
+        // Over 15 symbols the list keeps the top 10 and bottom 5; the best one's share is of every winner.
+        var many = BacktestAnalytics.Compute(new BacktestAnalytics.Input
+        {
+            Equity = [(20240102, 1240102, 100), (20240103, 1240103, 101)],
+            Trades = Enumerable.Range(0, 30).Select(i => new TradeModel { Symbol = "S" + i, Profit = i == 0 ? 60 : 10 }).ToList(),
+            InitialEquityUnits = 100,
+        });
+        Assert.Equal(15, many.Contributors.Count);
+        Assert.Equal("pass", many.Robustness!.Checks.Single(c => c.Id == "concentration").Status);
     }
 
     [Fact]
@@ -120,6 +133,11 @@ public class RunResultsTests
         Assert.Equal(2, mapped.Line);
         Assert.Equal(19, mapped.Column);
         Assert.StartsWith("AmiBroker báo lỗi: Error 30.", mapped.Message);
+
+        // The marker line may go on with dashes after the caret.
+        var dashed = AflErrorMapper.ToRunError(dialog.Text.Replace("-^\r\n", "-^----\r\n"), built, code);
+        Assert.Equal(2, dashed.Line);
+        Assert.Equal(19, dashed.Column);
     }
 
     [Fact]

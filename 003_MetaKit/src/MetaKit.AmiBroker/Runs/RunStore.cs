@@ -148,7 +148,8 @@ public static class CsvUtil
             return v;
         }
 
-        if (double.TryParse(t.Replace(",", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
+        if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^[-+]?\d{1,3}(,\d{3})+(\.\d*)?$")
+            && double.TryParse(t.Replace(",", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
         {
             return v;
         }
@@ -170,7 +171,7 @@ public static class CsvUtil
     [
         "dd/MM/yyyy", "d/M/yyyy", "MM/dd/yyyy", "M/d/yyyy", "yyyy-MM-dd",
         "dd/MM/yyyy HH:mm:ss", "d/M/yyyy H:mm:ss", "MM/dd/yyyy HH:mm:ss",
-        "M/d/yyyy h:mm:ss tt", "d/M/yyyy h:mm:ss tt", "dd/MM/yyyy hh:mm:ss tt",
+        "d/M/yyyy h:mm:ss tt", "M/d/yyyy h:mm:ss tt", "dd/MM/yyyy hh:mm:ss tt",
         "yyyy-MM-dd HH:mm:ss", "dd-MM-yyyy", "dd.MM.yyyy"
     ];
 

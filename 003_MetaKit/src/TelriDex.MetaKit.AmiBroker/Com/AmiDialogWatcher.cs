@@ -84,7 +84,7 @@ public sealed class AmiDialogWatcher : IDisposable
                 var stale = _before.Contains(hwnd);
                 _handled.Add(hwnd);
 
-                var key = kind + "\n" + title + "\n" + text;
+                var key = kind + "\n" + stale + "\n" + title + "\n" + text;
                 if (_seen.TryGetValue(key, out var same))
                 {
                     same.Repeats++;

@@ -27,7 +27,7 @@ public sealed class AflErrorText
 /// </summary>
 public static class AflErrorMapper
 {
-    private static readonly Regex CaretLine = new(@"^\s*-*\^\s*$", RegexOptions.CultureInvariant);
+    private static readonly Regex CaretLine = new(@"^\s*-*\^-*\s*$", RegexOptions.CultureInvariant);
     private static readonly Regex ErrorHead = new(@"^\s*Error\s+(\d+)\s*\.?\s*(.*)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
     private static readonly Regex LnPattern = new(@"\bLn:\s*(\d+)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 

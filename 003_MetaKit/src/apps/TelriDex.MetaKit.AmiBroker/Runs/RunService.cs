@@ -385,7 +385,7 @@ public sealed class RunService
                 var bi = m.Bars.Date.IndexOf(d);
                 var price = bi >= 0 ? m.Bars.Close[bi] : 0f;
                 var isSell = sellIdx >= 0 && CellNumber(row[sellIdx]) is double sv && sv > 0;
-                var isBuy = buyIdx < 0 || (CellNumber(row[buyIdx]) is double bv && bv > 0);
+                var isBuy = buyIdx < 0 ? !isSell : CellNumber(row[buyIdx]) is double bv && bv > 0;
                 m.Signals.Add(new SignalModel { D = d, Kind = isSell && !isBuy ? "sell" : "buy", Price = price });
             }
         }

@@ -377,7 +377,7 @@ public static class BacktestAnalytics
 
         // 6) tập trung vào một mã
         var bestSymbol = contributors.FirstOrDefault();
-        var totalWin = contributors.Where(c => c.Profit > 0).Sum(c => c.Profit);
+        var totalWin = input.Trades.GroupBy(t => t.Symbol).Select(g => Math.Round(g.Sum(t => t.Profit), 0)).Where(p => p > 0).Sum();
         if (totalWin > 0 && bestSymbol != null)
         {
             var share = bestSymbol.Profit / totalWin * 100.0;
