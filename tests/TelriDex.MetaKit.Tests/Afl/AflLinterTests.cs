@@ -10,6 +10,7 @@ public class AflLinterTests
     [Theory]
     [InlineData("x = Crss(C, O);", null, "AFL001", "error", 1, 5, "Cross")]
     [InlineData("x = SMA(C, 20);", null, "AFL002", "error", 1, 5, "MA")]
+    [InlineData("x = hlc3;", null, "AFL002", "error", 1, 5, "Avg")]
     [InlineData("x = MA(C);", null, "AFL003", "error", 1, 5, null)]
     [InlineData("x = C > O ? H : L;", null, "AFL004", "error", 1, 5, "IIf(C > O, H, L)")]
     [InlineData("MA = 5;", null, "AFL005", "error", 1, 1, null)]

@@ -99,13 +99,15 @@ public sealed class AflLinter(AflCatalog catalog)
             var reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var id in nodes.OfType<IdentExpr>())
             {
-                if (notUses.Contains(id) || declared.Contains(id.Name) || IsKnown(id.Name) || ForeignNames.ContainsKey(id.Name))
+                if (notUses.Contains(id) || declared.Contains(id.Name) || IsKnown(id.Name))
                     continue;
                 bool ever = assigned.TryGetValue(id.Name, out var at);
                 if ((ever && !Before(id.Start, at)) || !reported.Add(id.Name))
                     continue;
                 if (ever)
                     Add(DiagnosticCodes.Uninitialized, DiagnosticSeverity.Warning, $"'{id.Name}' được dùng trước khi gán giá trị.", id);
+                else if (ForeignNames.TryGetValue(id.Name, out var afl))
+                    Add(DiagnosticCodes.NonAflAlias, DiagnosticSeverity.Error, $"'{id.Name}' là tên của ngôn ngữ khác; trong AFL dùng {afl}.", id, new DiagnosticFix($"Đổi thành {afl}", afl));
                 else
                     Add(DiagnosticCodes.Uninitialized, _unknownSeverity, $"'{id.Name}' chưa từng được gán giá trị (AmiBroker báo Error 29)"
                         + (parameters is null ? "." : "; trong hàm, biến bên ngoài phải khai báo global hoặc truyền qua tham số."), id);

@@ -32,9 +32,9 @@ public sealed class PurposeFacts
         {
             switch (node)
             {
-                case AssignExpr { Target: IdentExpr ident } asg:
-                    f.FirstAssignment.TryAdd(ident.Name, (asg.Start, asg.End));
-                    switch (ident.Name.ToLowerInvariant())
+                case AssignExpr asg when AstWalker.AssignedName(asg.Target) is { } name:
+                    f.FirstAssignment.TryAdd(name, (asg.Start, asg.End));
+                    switch (name.ToLowerInvariant())
                     {
                         case "filter": f.HasFilter = true; break;
                         case "buy": f.HasBuy = true; break;
