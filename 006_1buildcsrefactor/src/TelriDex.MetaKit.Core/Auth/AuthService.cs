@@ -360,7 +360,11 @@ public sealed class AuthService
             current.RefreshToken = token.RefreshToken ?? current.RefreshToken;
             current.IssuedAtUtc = DateTime.UtcNow;
             current.ExpiresInSeconds = token.ExpiresIn;
-            lock (_gate) { _auth = current; _unauthorizedRaised = 0; }
+            lock (_gate)
+            {
+                if (!ReferenceEquals(_auth, current)) return false; // logged out / switched meanwhile
+                _unauthorizedRaised = 0;
+            }
             SaveStored(current);
             _registry.SetProtectedToken(current.AccessToken);
             return true;
@@ -467,14 +471,16 @@ public sealed class AuthService
 
         // Report whether the saved state was visibly different before recording the new value.
         bool viewChanged;
+        StoredAuth? stored;
         lock (_gate)
         {
             // Only Level and EndDate change what ToView renders.
             viewChanged = _membership is null || _membership.Level != parsed.Level || _membership.EndDate != parsed.EndDate;
             _membership = parsed;
-            if (_auth is not null) _auth.LastMembership = parsed;
+            stored = _auth;
+            if (stored is not null) stored.LastMembership = parsed;
         }
-        if (_auth is not null) SaveStored(_auth);
+        if (stored is not null) SaveStored(stored);
         if (viewChanged) Changed?.Invoke(GetState());
         return parsed;
     }

@@ -71,7 +71,10 @@ public sealed class MetaKit5
             return true;
         }
 
-        return LegacyProcesses().Any();
+        var running = false;
+        foreach (var p in LegacyProcesses())
+            using (p) running = true;
+        return running;
     }
 
     IEnumerable<Process> LegacyProcesses()
@@ -81,10 +84,13 @@ public sealed class MetaKit5
         {
             string? path = null;
             try { path = p.MainModule?.FileName; } catch { /* tiến trình khác session */ }
-            if (p.Id == Environment.ProcessId) continue;
+            if (p.Id == Environment.ProcessId) { p.Dispose(); continue; }
             if (path is not null && installDir is not null &&
                 !path.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
+            {
+                p.Dispose();
                 continue;
+            }
             yield return p;
         }
     }
@@ -105,6 +111,7 @@ public sealed class MetaKit5
                 closed++;
             }
             catch (Exception ex) { _log.LogWarning(ex, "Không đóng được tiến trình {Name} ({Pid})", p.ProcessName, p.Id); }
+            finally { p.Dispose(); }
         }
         return closed;
     }

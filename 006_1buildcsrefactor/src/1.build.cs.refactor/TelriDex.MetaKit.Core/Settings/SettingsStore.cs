@@ -38,9 +38,9 @@ public sealed class SettingsStore
             var next = _settings.Clone();
             mutate(next);
             Normalize(next);
+            Save(_paths.SettingsFile, next);
             _settings = next;
             saved = next.Clone();
-            Save(_paths.SettingsFile, _settings);
         }
         Changed?.Invoke(old, saved);
         return saved;
