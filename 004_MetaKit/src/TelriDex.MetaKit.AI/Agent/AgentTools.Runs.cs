@@ -72,7 +72,7 @@ public sealed partial class AgentTools
                     ?? (mode == "explore" ? new RunRangeModel { Kind = "lastBars", Bars = 1 } : new RunRangeModel()),
             StrategyId = ctx.StrategyId,
             ConversationId = ctx.ConversationId,
-            Label = Str(args, "label") ?? TitleOf("run_" + mode),
+            Label = Str(args, "label") ?? TitleOf(mode switch { "explore" => "run_exploration", "optimize" => "run_optimization", _ => "run_" + mode }),
         };
         var started = _runs.Start(request);
         ctx.RunIds.Add(started.Id);
