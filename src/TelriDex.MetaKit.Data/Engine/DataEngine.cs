@@ -45,9 +45,9 @@ public sealed class DataEngine : IAsyncDisposable
     private readonly SemaphoreSlim _lifecycle = new(1, 1);
     private readonly SemaphoreSlim _itemsSignal = new(0, int.MaxValue);
     private readonly SemaphoreSlim _downloadSignal = new(0, int.MaxValue);
-    private readonly object _status = new();
+    private readonly object _statusLock = new();
 
-    // Trạng thái (guard bằng _status)
+    // Trạng thái (guard bằng _statusLock)
     private string _engineState = "stopped";
     private string? _engineMessage;
     private string? _downloading;
@@ -207,7 +207,7 @@ public sealed class DataEngine : IAsyncDisposable
             _cts.Dispose();
             _cts = null;
             _queue.Clear();
-            lock (_status)
+            lock (_statusLock)
             {
                 _downloading = null;
                 _waiting.Clear();
@@ -289,7 +289,7 @@ public sealed class DataEngine : IAsyncDisposable
         var keep = EnabledTypes()
             .SelectMany(t => DataPaths.AllKinds().Select(k => DataPaths.DownloadKey(t.Type, k)))
             .ToHashSet();
-        lock (_status) _waiting.RemoveAll(k => !keep.Contains(k));
+        lock (_statusLock) _waiting.RemoveAll(k => !keep.Contains(k));
         return false;
     }
 
@@ -401,7 +401,7 @@ public sealed class DataEngine : IAsyncDisposable
     private void OnRecoveryRequired()
     {
         bool idle;
-        lock (_status) idle = _downloading is null && _waiting.Count == 0;
+        lock (_statusLock) idle = _downloading is null && _waiting.Count == 0;
         if (idle)
         {
             // Tải bù dữ liệu sau khi kết nối lại.
@@ -431,7 +431,7 @@ public sealed class DataEngine : IAsyncDisposable
     public void RequestFullDownload()
     {
         if (_cts is null) return;
-        lock (_status)
+        lock (_statusLock)
         {
             SetWaitingLocked(EnabledTypes());
             _initialSync = true;
@@ -491,7 +491,7 @@ public sealed class DataEngine : IAsyncDisposable
                 }
             }
 
-            lock (_status)
+            lock (_statusLock)
             {
                 SetWaitingLocked(types);
                 _initialSync = true;
@@ -527,7 +527,7 @@ public sealed class DataEngine : IAsyncDisposable
                 }
             }
 
-            lock (_status)
+            lock (_statusLock)
             {
                 if (_waiting.Count == 0) _initialSync = false;
             }
@@ -542,7 +542,7 @@ public sealed class DataEngine : IAsyncDisposable
         var request = new QuoteRequest { Type = type.Type, SymbolStartQuotes = lastUpdated };
         Dictionary<string, List<Quote>>? quotes = null;
         var result = true;
-        lock (_status) _downloading = key;
+        lock (_statusLock) _downloading = key;
         try
         {
             quotes = await _api.GetQuotesAsync(kind, request, ct);
@@ -561,7 +561,7 @@ public sealed class DataEngine : IAsyncDisposable
         {
             if (quotes is { Count: > 0 })
                 _queue.Enqueue(new QuoteBatch { Kind = kind, Overwrite = false, Quotes = quotes, SymbolType = type });
-            lock (_status)
+            lock (_statusLock)
             {
                 _downloading = null;
                 if (result) _waiting.Remove(key);
@@ -609,19 +609,19 @@ public sealed class DataEngine : IAsyncDisposable
                 }
             }
 
-            lock (_status) _lastAdjustedCheck = DateTime.Now;
+            lock (_statusLock) _lastAdjustedCheck = DateTime.Now;
         }
     }
 
     private async Task<bool> DownloadAdjustedAsync(SymbolType type, long? clientLastAdjustedDate, CancellationToken ct)
     {
         if (_dataDir is null || !_catalog.IsReady) return false;
-        lock (_status) if (_downloading is not null || _waiting.Count > 0) return false;
+        lock (_statusLock) if (_downloading is not null || _waiting.Count > 0) return false;
         var result = true;
         foreach (var kind in DataPaths.AllKinds())
         {
             Dictionary<string, List<Quote>>? quotes = null;
-            lock (_status) _downloading = DataPaths.DownloadKey(type.Type, kind);
+            lock (_statusLock) _downloading = DataPaths.DownloadKey(type.Type, kind);
             try
             {
                 quotes = await _api.GetAdjustedQuotesAsync(kind, type.Type, clientLastAdjustedDate, ct);
@@ -639,7 +639,7 @@ public sealed class DataEngine : IAsyncDisposable
                 _log.LogInformation("Dữ liệu điều chỉnh {Type}/{Kind}: {Count} mã", type.Type, kind, quotes.Count);
             }
 
-            lock (_status) _downloading = null;
+            lock (_statusLock) _downloading = null;
             quotes = null; // không giữ reference tới dictionary vừa đưa vào hàng đợi
         }
 
@@ -669,7 +669,7 @@ public sealed class DataEngine : IAsyncDisposable
 
     private bool IsBlocked(string downloadKey)
     {
-        lock (_status) return downloadKey == _downloading || _waiting.Contains(downloadKey);
+        lock (_statusLock) return downloadKey == _downloading || _waiting.Contains(downloadKey);
     }
 
     private async Task WriterLoopAsync(int id, CancellationToken ct)
@@ -695,7 +695,7 @@ public sealed class DataEngine : IAsyncDisposable
             {
                 if (item.Quotes.Count > 0)
                 {
-                    lock (_status) _updatingSymbol = item.Symbol.Symbol;
+                    lock (_statusLock) _updatingSymbol = item.Symbol.Symbol;
                     var steps = new List<Task>(2);
                     // MetaStock: ghi EOD và Tick, không ghi Minute.
                     if (_current.UpdateMetaStock && item.Kind != DataKind.Minute && _metaStock.IsReady)
@@ -703,7 +703,7 @@ public sealed class DataEngine : IAsyncDisposable
                     // AmiBroker: ghi trên luồng nền.
                     steps.Add(Task.Run(() => WriteAmiBroker(dataDir, item), ct));
                     await Task.WhenAll(steps);
-                    lock (_status)
+                    lock (_statusLock)
                     {
                         if (_updatingSymbol == item.Symbol.Symbol) _updatingSymbol = null;
                         _lastWriteAt = DateTime.Now;
@@ -788,7 +788,7 @@ public sealed class DataEngine : IAsyncDisposable
 
     private void SetEngineState(string state, string? message = null)
     {
-        lock (_status)
+        lock (_statusLock)
         {
             _engineState = state;
             _engineMessage = message;
@@ -814,7 +814,7 @@ public sealed class DataEngine : IAsyncDisposable
         List<string> processing;
         lock (_processingAdjusted) processing = _processingAdjusted.Keys.ToList();
 
-        lock (_status)
+        lock (_statusLock)
         {
             status.Engine = _engineState;
             status.Message = _engineMessage;
