@@ -180,16 +180,16 @@ public sealed class SymbolCatalog
         try
         {
             var extra = DataPaths.ExtraDir(dataDir);
-            var envelope = AtomicFile.ReadJson<MetadataEnvelope<SymbolItem>>(Path.Combine(extra, "symbols.json"), JsonDefaults.Pascal);
-            var types = AtomicFile.ReadJson<MetadataEnvelope<SymbolType>>(Path.Combine(extra, "types.json"), JsonDefaults.Pascal);
-            var info = AtomicFile.ReadJson<MetadataEnvelope<SymbolInfo>>(Path.Combine(extra, "symbolInfo.json"), JsonDefaults.Pascal);
+            var envelope = AtomicFile.ReadJson<MetadataEnvelope<SymbolItem>>(Path.Combine(extra, DataPaths.SymbolsJson), JsonDefaults.Pascal);
+            var types = AtomicFile.ReadJson<MetadataEnvelope<SymbolType>>(Path.Combine(extra, DataPaths.TypesJson), JsonDefaults.Pascal);
+            var info = AtomicFile.ReadJson<MetadataEnvelope<SymbolInfo>>(Path.Combine(extra, DataPaths.SymbolInfoJson), JsonDefaults.Pascal);
             var legacySymbols = envelope?.Items;
             var legacyTypes = types?.Items;
             var legacyInfo = info?.Items;
-            if (legacySymbols == null && File.Exists(Path.Combine(extra, "symbols.dat")))
-                legacySymbols = LegacyFormats.ReadSymbols(Path.Combine(extra, "symbols.dat"));
-            if (legacyTypes == null && File.Exists(Path.Combine(extra, "types.dat")))
-                legacyTypes = LegacyFormats.ReadSymbolTypes(Path.Combine(extra, "types.dat"));
+            if (legacySymbols == null && File.Exists(Path.Combine(extra, DataPaths.SymbolsLegacy)))
+                legacySymbols = LegacyFormats.ReadSymbols(Path.Combine(extra, DataPaths.SymbolsLegacy));
+            if (legacyTypes == null && File.Exists(Path.Combine(extra, DataPaths.TypesLegacy)))
+                legacyTypes = LegacyFormats.ReadSymbolTypes(Path.Combine(extra, DataPaths.TypesLegacy));
 
             lock (_gate)
             {
@@ -230,10 +230,10 @@ public sealed class SymbolCatalog
             }
             symbols = AllSymbolsWithCustom();
 
-            AtomicFile.WriteJson(Path.Combine(extra, "symbols.json"), Envelope(symbols), JsonDefaults.Pascal);
-            AtomicFile.WriteJson(Path.Combine(extra, "types.json"), Envelope(types), JsonDefaults.Pascal);
+            AtomicFile.WriteJson(Path.Combine(extra, DataPaths.SymbolsJson), Envelope(symbols), JsonDefaults.Pascal);
+            AtomicFile.WriteJson(Path.Combine(extra, DataPaths.TypesJson), Envelope(types), JsonDefaults.Pascal);
             if (symbolInfoUpdated && info.Count > 0)
-                AtomicFile.WriteJson(Path.Combine(extra, "symbolInfo.json"), Envelope(info), JsonDefaults.Pascal);
+                AtomicFile.WriteJson(Path.Combine(extra, DataPaths.SymbolInfoJson), Envelope(info), JsonDefaults.Pascal);
         }
         catch (Exception ex)
         {

@@ -28,8 +28,8 @@ public sealed class SyncStateStore
     public void Load(string dataDir)
     {
         _dataDir = dataDir;
-        var path = DataPaths.Extra(dataDir, "syncState.json");
-        var bak = DataPaths.Extra(dataDir, "syncState.bak.json");
+        var path = DataPaths.Extra(dataDir, DataPaths.SyncStateJson);
+        var bak = DataPaths.Extra(dataDir, DataPaths.SyncStateBackupJson);
         var snap = TryRead(path) ?? TryRead(bak);
 
         if (snap is null)
@@ -68,7 +68,7 @@ public sealed class SyncStateStore
 
     private Snapshot? TryMigrateLegacy(string dataDir)
     {
-        foreach (var name in new[] { "dataStatus.dat", "dataStatus.bak" })
+        foreach (var name in new[] { DataPaths.DataStatusLegacy, DataPaths.DataStatusLegacyBackup })
         {
             var path = DataPaths.Extra(dataDir, name);
             if (!File.Exists(path)) continue;
@@ -177,9 +177,9 @@ public sealed class SyncStateStore
                     LastUpdated = new(_lastUpdated, StringComparer.Ordinal),
                     LastAdjustedDate = new(_lastAdjusted, StringComparer.Ordinal),
                 };
-                var path = DataPaths.Extra(dir, "syncState.json");
+                var path = DataPaths.Extra(dir, DataPaths.SyncStateJson);
                 AtomicFile.WriteJson(path, snap, JsonDefaults.Web);
-                File.Copy(path, DataPaths.Extra(dir, "syncState.bak.json"), overwrite: true);
+                File.Copy(path, DataPaths.Extra(dir, DataPaths.SyncStateBackupJson), overwrite: true);
             }
             catch (Exception ex)
             {

@@ -28,7 +28,7 @@ public sealed class CustomIndexService
 
     public void Load(string dataDir)
     {
-        string file = DataPaths.Extra(dataDir, "userIndices.json");
+        string file = DataPaths.Extra(dataDir, DataPaths.UserIndicesJson);
         bool fresh = !File.Exists(file);
         lock (_gate)
         {
@@ -48,7 +48,7 @@ public sealed class CustomIndexService
 
     private List<CustomIndex> FallbackDat(string dataDir)
     {
-        string dat = DataPaths.Extra(dataDir, "userIndices.dat");
+        string dat = DataPaths.Extra(dataDir, DataPaths.UserIndicesLegacy);
         if (!File.Exists(dat))
         {
             _indices = new List<CustomIndex>();
@@ -113,7 +113,7 @@ public sealed class CustomIndexService
     private void SaveLocked()
     {
         if (_dataDir == null) return;
-        AtomicFile.WriteJson(DataPaths.Extra(_dataDir, "userIndices.json"), _indices, JsonDefaults.Pascal);
+        AtomicFile.WriteJson(DataPaths.Extra(_dataDir, DataPaths.UserIndicesJson), _indices, JsonDefaults.Pascal);
     }
 
     /// <summary>Tính giá trị các chỉ số — chạy trên luồng nền qua Task.Run.</summary>
