@@ -133,7 +133,7 @@ public sealed class SyncStateStore
     }
 
     public Quote? GetLast(DataKind kind, string type, string symbol) =>
-        _lastUpdated.GetValueOrDefault(DataPaths.SyncKey(kind, type, symbol)) as Quote;
+        _lastUpdated.GetValueOrDefault(DataPaths.SyncKey(kind, type, symbol));
 
     public void ResetSymbols(IEnumerable<string> symbols, string type, DataKind kind)
     {
