@@ -215,7 +215,7 @@ public sealed class MetaStockSink : IAsyncDisposable
         {
             try
             {
-                if (!_process!.WaitForExit(2000)) _process.Kill();
+                if (!process.WaitForExit(2000)) process.Kill();
             }
             catch
             {
