@@ -100,10 +100,10 @@ public sealed class SymbolCatalog
                 .Select(s =>
                 {
                     var symLower = s.Symbol.ToLowerInvariant();
-                    var exact = symLower == q ? 0 : symLower.StartsWith(q, StringComparison.Ordinal) ? 1
+                    var rank = symLower == q ? 0 : symLower.StartsWith(q, StringComparison.Ordinal) ? 1
                         : VietnameseText.Fold(s.Name).Contains(q, StringComparison.Ordinal) ? 3
                         : symLower.Contains(q, StringComparison.Ordinal) ? 2 : -1;
-                    return (item: s, rank: exact);
+                    return (item: s, rank: rank);
                 })
                 .Where(x => x.rank >= 0)
                 .OrderBy(x => x.rank).ThenBy(x => TypeRank(x.item.Type)).ThenBy(x => x.item.Symbol.Length).ThenBy(x => x.item.Symbol, StringComparer.Ordinal)
@@ -183,22 +183,22 @@ public sealed class SymbolCatalog
             var envelope = AtomicFile.ReadJson<MetadataEnvelope<SymbolItem>>(Path.Combine(extra, DataPaths.SymbolsJson), JsonDefaults.Pascal);
             var types = AtomicFile.ReadJson<MetadataEnvelope<SymbolType>>(Path.Combine(extra, DataPaths.TypesJson), JsonDefaults.Pascal);
             var info = AtomicFile.ReadJson<MetadataEnvelope<SymbolInfo>>(Path.Combine(extra, DataPaths.SymbolInfoJson), JsonDefaults.Pascal);
-            var legacySymbols = envelope?.Items;
-            var legacyTypes = types?.Items;
-            var legacyInfo = info?.Items;
-            if (legacySymbols == null && File.Exists(Path.Combine(extra, DataPaths.SymbolsLegacy)))
-                legacySymbols = LegacyFormats.ReadSymbols(Path.Combine(extra, DataPaths.SymbolsLegacy));
-            if (legacyTypes == null && File.Exists(Path.Combine(extra, DataPaths.TypesLegacy)))
-                legacyTypes = LegacyFormats.ReadSymbolTypes(Path.Combine(extra, DataPaths.TypesLegacy));
+            var cachedSymbols = envelope?.Items;
+            var cachedTypes = types?.Items;
+            var cachedInfo = info?.Items;
+            if (cachedSymbols == null && File.Exists(Path.Combine(extra, DataPaths.SymbolsLegacy)))
+                cachedSymbols = LegacyFormats.ReadSymbols(Path.Combine(extra, DataPaths.SymbolsLegacy));
+            if (cachedTypes == null && File.Exists(Path.Combine(extra, DataPaths.TypesLegacy)))
+                cachedTypes = LegacyFormats.ReadSymbolTypes(Path.Combine(extra, DataPaths.TypesLegacy));
 
             lock (_gate)
             {
-                if (_symbols.Count == 0 && legacySymbols is not null)
-                    _symbols = legacySymbols.Where(s => s.Type != "custom").ToList();
-                if (_types.Count == 0 && legacyTypes is not null)
-                    _types = legacyTypes;
-                if (_info.Count == 0 && legacyInfo is not null)
-                    _info = legacyInfo;
+                if (_symbols.Count == 0 && cachedSymbols is not null)
+                    _symbols = cachedSymbols.Where(s => s.Type != "custom").ToList();
+                if (_types.Count == 0 && cachedTypes is not null)
+                    _types = cachedTypes;
+                if (_info.Count == 0 && cachedInfo is not null)
+                    _info = cachedInfo;
                 MergeCustomLocked();
                 RebuildIndexLocked();
             }
