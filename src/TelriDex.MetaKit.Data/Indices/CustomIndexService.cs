@@ -148,8 +148,7 @@ public sealed class CustomIndexService
                     Message = $"Đang tính {idx.Symbol} ({ind + 1}/{indices.Count})…",
                     Percent = 5 + 90.0 * ind / indices.Count
                 });
-                var calc = CalculateIndex(dataDir, baseValue, baseDate, idx, stockType);
-                var quotes = calc.Values.ToList();
+                var quotes = CalculateIndex(dataDir, baseValue, baseDate, idx, stockType).Values.ToList();
                 var item = new SymbolItem { Exchange = "", Name = idx.Name, Symbol = idx.Symbol, Type = "custom" };
                 _ami.DeleteAll(dataDir, item, DataKind.EOD);
                 _ami.Write(dataDir, item, DataKind.EOD, quotes, append: true);
