@@ -59,8 +59,8 @@ public sealed class WriteQueue
             foreach (var (symbolName, value) in request.Quotes)
             {
                 var incoming = value ?? new List<Quote>();
-                var item = _resolveSymbol(symbolName, request.SymbolType.Type);
-                if (item is null) continue;
+                var symbol = _resolveSymbol(symbolName, request.SymbolType.Type);
+                if (symbol is null) continue;
 
                 var key = (request.SymbolType.Type, request.Kind, symbolName);
                 if (!_items.TryGetValue(key, out var queued))
@@ -69,7 +69,7 @@ public sealed class WriteQueue
                     {
                         Append = request.Overwrite,
                         Kind = request.Kind,
-                        Symbol = item,
+                        Symbol = symbol,
                         SymbolType = request.SymbolType,
                         Quotes = incoming,
                     };
