@@ -222,8 +222,8 @@ namespace TelriDex.MetaKit.AmiPlugin.Configure
         {
             AppLauncher.Dispatch(new AppPipeMessage
             {
-                Command = "activate",
-                Source = "amibroker-plugin",
+                Command = AppPipe.Activate,
+                Source = AppLauncher.SourceName,
                 Path = _dataSource.DatabasePath,
             });
         }

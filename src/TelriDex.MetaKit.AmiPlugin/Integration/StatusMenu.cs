@@ -75,10 +75,10 @@ namespace TelriDex.MetaKit.AmiPlugin.Integration
             string c;
             switch (command)
             {
-                case CmdActivate: c = "activate"; break;
-                case CmdOpenAiStudio: c = "openAiStudio"; break;
-                case CmdAskAboutSymbol: c = "askAboutSymbol"; break;
-                case CmdOpenDataCenter: c = "openDataCenter"; break;
+                case CmdActivate: c = AppPipe.Activate; break;
+                case CmdOpenAiStudio: c = AppPipe.OpenAiStudio; break;
+                case CmdAskAboutSymbol: c = AppPipe.AskAboutSymbol; break;
+                case CmdOpenDataCenter: c = AppPipe.OpenDataCenter; break;
                 default: return null;
             }
 
@@ -87,7 +87,7 @@ namespace TelriDex.MetaKit.AmiPlugin.Integration
                 Command = c,
                 Symbol = command == CmdAskAboutSymbol && !string.IsNullOrEmpty(currentSymbol) ? currentSymbol : null,
                 Path = string.IsNullOrEmpty(databasePath) ? null : databasePath,
-                Source = "amibroker-plugin",
+                Source = AppLauncher.SourceName,
             };
         }
     }
