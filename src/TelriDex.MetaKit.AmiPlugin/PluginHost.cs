@@ -211,7 +211,7 @@ namespace TelriDex.MetaKit.AmiPlugin
 
             var level = LicensePolicy.LevelName(ds.License.Version);
 
-            var rt = TelriDex.MetaKit.AmiPlugin.Realtime.RealtimeService.Current;
+            var rt = RealtimeService.Current;
             string wireStatus;
             if (rt == null) wireStatus = string.Empty;
             else switch (rt.State)
