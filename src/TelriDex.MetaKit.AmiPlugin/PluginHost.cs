@@ -212,21 +212,21 @@ namespace TelriDex.MetaKit.AmiPlugin
             var level = LicensePolicy.LevelName(ds.License.Version);
 
             var rt = RealtimeService.Current;
-            string wireStatus;
-            if (rt == null) wireStatus = string.Empty;
+            string realtimeStatus;
+            if (rt == null) realtimeStatus = string.Empty;
             else switch (rt.State)
             {
-                case RealtimeState.Ok: wireStatus = ", realtime OK"; break;
-                case RealtimeState.Unauthorized: wireStatus = ", realtime: can dang nhap lai trong TelriDex MetaKit"; break;
-                case RealtimeState.Error: wireStatus = ", realtime: mat ket noi"; break;
-                default: wireStatus = string.Empty; break;
+                case RealtimeState.Ok: realtimeStatus = ", realtime OK"; break;
+                case RealtimeState.Unauthorized: realtimeStatus = ", realtime: can dang nhap lai trong TelriDex MetaKit"; break;
+                case RealtimeState.Error: realtimeStatus = ", realtime: mat ket noi"; break;
+                default: realtimeStatus = string.Empty; break;
             }
 
             return new PluginStatusInfo(
                 0,
                 0x90, 0xEE, 0x90, "FAIS",
                 "Du lieu san sang - TelriDex MetaKit 6 (goi " + level + ", " +
-                ds.Catalog.Count + " ma" + wireStatus + ")");
+                ds.Catalog.Count + " ma" + realtimeStatus + ")");
         }
 
         /// <summary>Cache 10 s kết quả Directory.Exists để GetStatus không phải chạm đĩa
