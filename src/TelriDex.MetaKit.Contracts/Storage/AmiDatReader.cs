@@ -10,8 +10,8 @@ namespace TelriDex.MetaKit.Contracts.Storage
     /// </summary>
     public sealed class AmiDatReader : IDisposable
     {
-        private const int HeaderSize = 32;
-        private const int RecordSize = 32;
+        private const int HeaderSize = AmiDatFormat.HeaderSize;
+        private const int RecordSize = AmiDatFormat.RecordSize;
 
         private readonly FileStream _stream;
 
