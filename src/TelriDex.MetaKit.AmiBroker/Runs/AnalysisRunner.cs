@@ -322,7 +322,7 @@ public sealed class AnalysisRunner
     /// date, starting at the initial equity on the first entry date.</summary>
     private static List<(int, int, double)> EquityFromTrades(List<TradeModel> trades, double initial)
     {
-        var curve = new List<(int Date, int Trade, double Equity)>();
+        var curve = new List<(int Date, int TimeNum, double Equity)>();
         var eq = initial;
         foreach (var g in trades.Where(t => t.ExitDate.HasValue).GroupBy(t => t.ExitDate!.Value).OrderBy(g => g.Key))
         {

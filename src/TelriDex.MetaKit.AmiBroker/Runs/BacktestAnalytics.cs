@@ -20,8 +20,8 @@ public static class BacktestAnalytics
 
     public sealed class Input
     {
-        /// <summary>Đường vốn: (yyyyMMdd, dateNum AFL, giá trị vốn theo đơn vị giá).</summary>
-        public required List<(int Ymd, int DateNum, double Value)> Equity { get; init; }
+        /// <summary>Đường vốn: (yyyyMMdd, TimeNum AFL, giá trị vốn theo đơn vị giá).</summary>
+        public required List<(int Ymd, int TimeNum, double Value)> Equity { get; init; }
         /// <summary>Giao dịch đã đóng, ở đơn vị giá (nhân PriceUnit để ra tiền).</summary>
         public required List<TradeModel> Trades { get; init; }
         /// <summary>Vốn ban đầu theo đơn vị giá.</summary>

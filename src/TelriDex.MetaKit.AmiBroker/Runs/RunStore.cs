@@ -206,7 +206,7 @@ public static class CsvUtil
 
 public static class BacktestFiles
 {
-    public static List<(int ymd, int portfolio, double equity)> ReadEquity(string path)
+    public static List<(int ymd, int timeNum, double equity)> ReadEquity(string path)
     {
         var list = new List<(int, int, double)>();
         if (!File.Exists(path))
@@ -219,10 +219,10 @@ public static class BacktestFiles
             var p = line.Split(',');
             if (p.Length >= 3
                 && int.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var date)
-                && int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var pf)
+                && int.TryParse(p[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var timeNum)
                 && double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var eq))
             {
-                list.Add((CsvUtil.DateNumToYmd(date), pf, eq));
+                list.Add((CsvUtil.DateNumToYmd(date), timeNum, eq));
             }
         }
 
