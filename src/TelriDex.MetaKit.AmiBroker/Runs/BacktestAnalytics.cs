@@ -49,7 +49,7 @@ public static class BacktestAnalytics
             .Where(e => e.Ymd > 0 && double.IsFinite(e.Value))
             .GroupBy(e => e.Ymd)
             .OrderBy(g => g.Key)
-            .Select(g => (DateNum: g.Key, Value: g.Last().Value))
+            .Select(g => (Ymd: g.Key, Value: g.Last().Value))
             .ToList();
 
         foreach (var t in input.Trades)
@@ -73,16 +73,16 @@ public static class BacktestAnalytics
         m.FinalEquity = final * pu;
         m.NetProfit = (final - initial) * pu;
         m.NetProfitPct = initial > 0 ? (final / initial - 1.0) * 100.0 : 0;
-        m.StartDate = daily[0].DateNum;
-        m.EndDate = daily[^1].DateNum;
+        m.StartDate = daily[0].Ymd;
+        m.EndDate = daily[^1].Ymd;
 
-        var years = Years(daily[0].DateNum, daily[^1].DateNum);
+        var years = Years(daily[0].Ymd, daily[^1].Ymd);
         m.Cagr = Cagr(initial, final, years);
 
         // drawdown + thời gian khôi phục dài nhất
         var peak = initial;
         var worstDd = 0.0;
-        var peakDate = daily[0].DateNum;
+        var peakDate = daily[0].Ymd;
         var maxRecoveryDays = 0;
         foreach (var (date, value) in daily)
         {
@@ -97,7 +97,7 @@ public static class BacktestAnalytics
             r.Drawdown.Add(new SeriesPoint { D = date, V = Math.Round(dd * 100.0, 4) });
             r.Equity.Add(new SeriesPoint { D = date, V = Math.Round(value * pu, 2) });
         }
-        maxRecoveryDays = Math.Max(maxRecoveryDays, DaysBetween(peakDate, daily[^1].DateNum));
+        maxRecoveryDays = Math.Max(maxRecoveryDays, DaysBetween(peakDate, daily[^1].Ymd));
         m.MaxDrawdownPct = Math.Round(worstDd * 100.0, 4);
         m.MaxDrawdownDays = maxRecoveryDays;
 
@@ -125,12 +125,12 @@ public static class BacktestAnalytics
         FillTradeStats(m, input.Trades);
 
         // mức chiếm dụng vốn: tổng số ngày phiên có trong các giao dịch (gộp chồng lấn)
-        m.ExposurePct = Exposure(daily.Select(d => d.DateNum).ToList(), input.Trades);
+        m.ExposurePct = Exposure(daily.Select(d => d.Ymd).ToList(), input.Trades);
 
         // lợi suất theo tháng (từ vốn cuối tháng so với cuối tháng trước)
         var prevMonthEnd = initial;
         var monthGroups = daily
-            .GroupBy(d => (d.DateNum / 10000, d.DateNum / 100 % 100));
+            .GroupBy(d => (d.Ymd / 10000, d.Ymd / 100 % 100));
         foreach (var g in monthGroups)
         {
             var monthEnd = g.Last().Value;
