@@ -3,7 +3,7 @@ namespace TelriDex.MetaKit.AmiBroker.Models;
 /// <summary>Dates of the market data, written as yyyyMMdd numbers.</summary>
 public static class MarketDate
 {
-    public static bool TryFromDateNum(int ymd, out DateTime date)
+    public static bool TryFromYmd(int ymd, out DateTime date)
     {
         date = default;
         int y = ymd / 10000, m = ymd / 100 % 100, d = ymd % 100;

@@ -407,8 +407,8 @@ public sealed class AnalysisRunner
                 return (2, Math.Max(1, range.Days ?? 30), null, null);
             case "fromTo":
             {
-                DateTime? from = range.From is { } f && MarketDate.TryFromDateNum(f, out var fd) ? fd : null;
-                DateTime? to = range.To is { } t && MarketDate.TryFromDateNum(t, out var td)
+                DateTime? from = range.From is { } f && MarketDate.TryFromYmd(f, out var fd) ? fd : null;
+                DateTime? to = range.To is { } t && MarketDate.TryFromYmd(t, out var td)
                     ? td.AddHours(23).AddMinutes(59) : DateTime.Today.AddDays(1);
                 return from.HasValue ? (3, 1, from, to) : (0, 1, null, null); // Custom | all
             }

@@ -286,7 +286,7 @@ public static class BacktestAnalytics
 
     private static double Years(int fromYmd, int toYmd)
     {
-        if (!MarketDate.TryFromDateNum(fromYmd, out var f) || !MarketDate.TryFromDateNum(toYmd, out var t))
+        if (!MarketDate.TryFromYmd(fromYmd, out var f) || !MarketDate.TryFromYmd(toYmd, out var t))
         {
             return 0;
         }
@@ -295,7 +295,7 @@ public static class BacktestAnalytics
 
     private static int DaysBetween(int fromYmd, int toYmd)
     {
-        if (!MarketDate.TryFromDateNum(fromYmd, out var f) || !MarketDate.TryFromDateNum(toYmd, out var t))
+        if (!MarketDate.TryFromYmd(fromYmd, out var f) || !MarketDate.TryFromYmd(toYmd, out var t))
         {
             return 0;
         }
