@@ -267,7 +267,7 @@ public sealed class AnalysisRunner
     {
         var equity = BacktestFiles.ReadEquity(Path.Combine(dir, "equity.csv"));
         List<TradeModel> trades;
-        var initial = settings.InitialEquity / 1000.0;
+        var initial = settings.InitialEquity / AflRunnerBuilder.PriceUnitVnd;
 
         if (built.UsesTelriDexBacktester && equity.Count > 0)
         {
@@ -351,7 +351,7 @@ public sealed class AnalysisRunner
                 metrics[canonical] = canonical switch
                 {
                     "maxDrawdownPct" => -Math.Abs(found.Value),  // AmiBroker reports drawdown unsigned
-                    "netProfit" => found.Value * 1000.0,         // AmiBroker Net Profit is in price units (×1,000)
+                    "netProfit" => found.Value * AflRunnerBuilder.PriceUnitVnd,  // AmiBroker Net Profit is in price units (×1,000)
                     _ => found.Value,
                 };
                 break;

@@ -28,7 +28,7 @@ public static class BacktestAnalytics
         public required double InitialEquityUnits { get; init; }
         /// <summary>Chuỗi chỉ số benchmark (đường thô, đơn vị điểm). Rỗng = không so.</summary>
         public IReadOnlyList<(int Ymd, double Value)> Benchmark { get; init; } = Array.Empty<(int, double)>();
-        public double PriceUnit { get; init; } = 1000d;
+        public double PriceUnit { get; init; } = AflRunnerBuilder.PriceUnitVnd;
         /// <summary>
         /// Tỷ trọng vị thế danh nghĩa mỗi lệnh (0.1 = 10% vốn hiện tại) — dùng cho mô phỏng Monte Carlo.
         /// </summary>
