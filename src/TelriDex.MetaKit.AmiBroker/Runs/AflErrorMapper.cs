@@ -52,16 +52,16 @@ public static class AflErrorMapper
             if (m.Success)
             {
                 code = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-                var eres = new List<string>();
-                if (m.Groups[2].Value.Trim().Length > 0) eres.Add(m.Groups[2].Value.Trim());
-                for (var j = i + 1; j < lines.Count && eres.Count < 4; j++)
+                var messageLines = new List<string>();
+                if (m.Groups[2].Value.Trim().Length > 0) messageLines.Add(m.Groups[2].Value.Trim());
+                for (var j = i + 1; j < lines.Count && messageLines.Count < 4; j++)
                 {
                     var l = lines[j].Trim();
-                    if (l.Length == 0) { if (eres.Count > 0) break; continue; }
+                    if (l.Length == 0) { if (messageLines.Count > 0) break; continue; }
                     if (l.StartsWith("Use 'Edit Formula'", StringComparison.OrdinalIgnoreCase)) break;
-                    eres.Add(l);
+                    messageLines.Add(l);
                 }
-                msg.Append(string.Join(" ", eres));
+                msg.Append(string.Join(" ", messageLines));
                 break;
             }
         }

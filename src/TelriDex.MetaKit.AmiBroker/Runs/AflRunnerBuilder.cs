@@ -122,8 +122,8 @@ if (Status("action") == actionPortfolio)
         // Giao Universe mẹ bằng chuỗi danh sách mã + StrFind.
         if (spec.Universe is { Count: > 0 } u)
         {
-            string liveList = "," + string.Join(",", u.Select(x => x.ToUpperInvariant()).Distinct().OrderBy(x => x, StringComparer.Ordinal)) + ",";
-            header.AppendLine($"_FA_LIST = \"{EscapeAflString(liveList)}\";");
+            string symbolList = "," + string.Join(",", u.Select(x => x.ToUpperInvariant()).Distinct().OrderBy(x => x, StringComparer.Ordinal)) + ",";
+            header.AppendLine($"_FA_LIST = \"{EscapeAflString(symbolList)}\";");
             header.AppendLine("_FA_IN = StrFind(_FA_LIST, \",\" + Name() + \",\") > 0;");
         }
         else
