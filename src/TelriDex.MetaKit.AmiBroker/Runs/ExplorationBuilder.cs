@@ -41,17 +41,9 @@ public static class ExplorationBuilder
             extra.Add(i);
         }
 
-        var hasBuy = buyIndex >= 0 && table.Rows.Any(r =>
-        {
-            var value = Num(Cell(r, buyIndex));
-            return value is > 0;
-        });
+        var hasBuy = buyIndex >= 0 && table.Rows.Any(r => Num(Cell(r, buyIndex)) is > 0);
 
-        var hasSell = sellIndex >= 0 && table.Rows.Any(r =>
-        {
-            var value = Num(Cell(r, sellIndex));
-            return value is > 0;
-        });
+        var hasSell = sellIndex >= 0 && table.Rows.Any(r => Num(Cell(r, sellIndex)) is > 0);
 
         result.Columns.Add(new ExplorationColumnModel { Key = "symbol", Title = "Mã", Type = "text" });
         result.SymbolColumn = 0;
