@@ -51,13 +51,13 @@ public static class ExplorationBuilder
         result.Columns.Add(new ExplorationColumnModel { Key = "date", Title = "Ngày", Type = "date" });
         result.DateColumn = 1;
 
-        var extraNumeric = new List<string>();
+        var extraTypes = new List<string>();
         foreach (var i in extra)
         {
             var sample = table.Rows.Select(r => Cell(r, i)).Where(v => !string.IsNullOrWhiteSpace(v)).Take(500)
                 .ToList();
             var isNumber = sample.Count > 0 && sample.Count(v => CsvUtil.ParseDoubleLoose(v) is not null) >= sample.Count * 0.9;
-            extraNumeric.Add(isNumber ? "number" : "text");
+            extraTypes.Add(isNumber ? "number" : "text");
             result.Columns.Add(new ExplorationColumnModel
             {
                 Key = "c" + i,
@@ -137,7 +137,7 @@ public static class ExplorationBuilder
             for (var k = 0; k < extra.Count; k++)
             {
                 var cell = Cell(row, extra[k]);
-                rowOut.Add(extraNumeric[k] == "number" ? CsvUtil.ParseDoubleLoose(cell) : cell);
+                rowOut.Add(extraTypes[k] == "number" ? CsvUtil.ParseDoubleLoose(cell) : cell);
             }
 
             if (hasBuy)
