@@ -347,8 +347,7 @@ public sealed class AmiBrokerSession : IDisposable
         AmiOleNotRegisteredException => ex.Message,
         AmiFormulaException => ex.Message,
         COMException com when com.HResult == unchecked((int)0x80040154) =>
-            "AmiBroker chưa đăng ký máy chủ OLE (Broker.Application) nên MetaKit không điều khiển được. " +
-            "Bấm \"Đăng ký OLE\" trong Thiết lập → AmiBroker (cần quyền quản trị), hoặc chạy lại bộ cài AmiBroker với tuỳ chọn Full Installation.",
+            AmiOleNotRegisteredException.Text,
         COMException com when IsDisconnected(com) =>
             "AmiBroker vừa đóng hoặc không phản hồi.",
         COMException com when com.HResult == unchecked((int)0x80010001) =>
