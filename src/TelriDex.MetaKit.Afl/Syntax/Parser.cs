@@ -15,13 +15,13 @@ public sealed class Parser
 
     private static readonly HashSet<string> AssignOps = ["=", "+=", "-=", "*=", "/=", "%=", "&=", "|="];
 
-    private readonly List<Token> _t;
+    private readonly List<Token> _tokens;
     private readonly List<LexError> _errors;
-    private int _p;
+    private int _pos;
 
     private Parser(List<Token> tokens, List<LexError> errors)
     {
-        _t = tokens;
+        _tokens = tokens;
         _errors = errors;
     }
 
@@ -45,9 +45,9 @@ public sealed class Parser
         public TextPos End { get; } = end;
     }
 
-    private Token Cur => _t[_p];
-    private Token Prev => _t[Math.Max(0, _p - 1)];
-    private Token Next() => _t[_p < _t.Count - 1 ? _p++ : _p];
+    private Token Cur => _tokens[_pos];
+    private Token Prev => _tokens[Math.Max(0, _pos - 1)];
+    private Token Next() => _tokens[_pos < _tokens.Count - 1 ? _pos++ : _pos];
     private bool Sym(string s) => (Cur.Kind == TokenKind.Punct && Cur.Text == s) || Cur.Is(s);
 
     private Token Expect(string s) =>
@@ -57,7 +57,7 @@ public sealed class Parser
 
     private Stmt? StatementOrRecover()
     {
-        int start = _p;
+        int start = _pos;
         try
         {
             return Statement();
@@ -65,7 +65,7 @@ public sealed class Parser
         catch (SyntaxError e)
         {
             _errors.Add(new LexError(e.Message, e.Start, e.End));
-            if (_p == start)
+            if (_pos == start)
                 Next();
             while (Cur.Kind != TokenKind.EndOfFile && !Sym("}") && !Sym("{"))
             {
@@ -252,13 +252,13 @@ public sealed class Parser
             }
             case "not":
             {
-                _p--;
+                _pos--;
                 var e = Expression();
                 EndStatement();
                 return new ExprStmt(e, e.Start, Prev.End);
             }
             default:
-                _p--;
+                _pos--;
                 throw Error($"Không mong đợi từ khoá '{t.Text}' ở đây.");
         }
     }
