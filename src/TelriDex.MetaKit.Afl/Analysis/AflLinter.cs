@@ -89,7 +89,7 @@ public sealed class AflLinter(AflCatalog catalog)
                         notUses.Add(c.Callee is MemberExpr { Target: IdentExpr ns } && ForeignNamespaces.Contains(ns.Name) ? ns : c.Callee);
                         break;
                     case ScopeDecl s:
-                        declared.UnionWith(s.Names.Select(x => x.Alias));
+                        declared.UnionWith(s.Names.Select(x => x.Name));
                         break;
                 }
                 CheckNode(n);
@@ -140,7 +140,7 @@ public sealed class AflLinter(AflCatalog catalog)
                         Add(DiagnosticCodes.ShadowFunction, DiagnosticSeverity.Warning, $"Tham số '{p}' trùng tên hàm dựng sẵn.", f);
                     break;
                 case ScopeDecl s:
-                    foreach (var (name, _) in s.Names.Where(x => catalog.Function(x.Alias) is not null))
+                    foreach (var (name, _) in s.Names.Where(x => catalog.Function(x.Name) is not null))
                         Add(DiagnosticCodes.ShadowFunction, DiagnosticSeverity.Warning, $"Biến '{name}' trùng tên hàm dựng sẵn.", s);
                     break;
                 case TernaryExpr t:

@@ -233,7 +233,7 @@ public sealed class Parser
             }
             case "local" or "global":
             {
-                var names = new List<(string Alias, Expr Expr)>();
+                var names = new List<(string Name, Expr Init)>();
                 do
                 {
                     if (names.Count > 0)

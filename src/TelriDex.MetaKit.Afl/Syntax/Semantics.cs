@@ -4,7 +4,7 @@ namespace TelriDex.MetaKit.Afl.Syntax;
 
 public sealed record ScopeDecl(
     string Keyword,
-    List<(string Alias, Expr Expr)> Names,
+    List<(string Name, Expr Init)> Names,
     TextPos Start,
     TextPos End) : Stmt(Start, End);
 
