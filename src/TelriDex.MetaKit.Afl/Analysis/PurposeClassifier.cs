@@ -44,8 +44,7 @@ public sealed class PurposeFacts
                     }
                     break;
                 case CallExpr { Callee: IdentExpr fn }:
-                    var lc = fn.Name.ToLowerInvariant();
-                    switch (lc)
+                    switch (fn.Name.ToLowerInvariant())
                     {
                         case "applystop": f.HasApplyStop = true; break;
                         case var n when n.StartsWith("plot", StringComparison.Ordinal): f.HasPlot = true; break;
