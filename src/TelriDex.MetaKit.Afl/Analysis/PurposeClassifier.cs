@@ -74,7 +74,7 @@ public static class PurposeClassifier
 
     /// <summary>Parse→Collect→Phân loại. Mã rỗng → indicator.</summary>
     public static string Classify(string code) =>
-        string.IsNullOrWhiteSpace(code) ? Indicator : Classify(PurposeFacts.Collect(Parser.Parse(code).Item1));
+        string.IsNullOrWhiteSpace(code) ? Indicator : Classify(PurposeFacts.Collect(Parser.Parse(code).Program));
 
     public static string Classify(PurposeFacts f) =>
         f.HasFilter && f.HasEntry && f.HasExit ? Mixed
