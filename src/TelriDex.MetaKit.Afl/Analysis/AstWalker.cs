@@ -161,9 +161,9 @@ internal static class AstWalker
             switch (n)
             {
                 case AssignExpr a:
-                    var nameOfA = AssignedName(a.Target);
-                    if (nameOfA is not null)
-                        yield return nameOfA;
+                    var assignedName = AssignedName(a.Target);
+                    if (assignedName is not null)
+                        yield return assignedName;
                     break;
                 case PostfixExpr { Operand: IdentExpr i }:
                     yield return i.Name;

@@ -219,17 +219,17 @@ public sealed class Parser
             {
                 var name = Cur.Kind == TokenKind.Identifier ? Next() : throw Error($"Thiếu tên sau '{t.Text}'.");
                 Expect("(");
-                var ps = new List<string>();
+                var parameters = new List<string>();
                 while (!Sym(")"))
                 {
-                    ps.Add(Cur.Kind == TokenKind.Identifier ? Next().Text : throw Error("Tham số phải là một tên."));
+                    parameters.Add(Cur.Kind == TokenKind.Identifier ? Next().Text : throw Error("Tham số phải là một tên."));
                     if (!Sym(","))
                         break;
                     Next();
                 }
                 Expect(")");
                 var body = Block();
-                return new FunctionDecl(t.Text.ToLowerInvariant(), name.Text, ps, body, t.Start, body.End);
+                return new FunctionDecl(t.Text.ToLowerInvariant(), name.Text, parameters, body, t.Start, body.End);
             }
             case "local" or "global":
             {
