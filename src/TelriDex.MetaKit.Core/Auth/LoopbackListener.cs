@@ -5,7 +5,7 @@ using System.Text;
 namespace TelriDex.MetaKit.Core.Auth;
 
 /// <summary>
-/// Tự động nhận câu trả lời đăng nhập Keycloak (OAuth 2.0 + PKCE — Khung 09 §8.1) qua loopback redirect.
+/// Tự động nhận câu trả lời đăng nhập Keycloak (OAuth 2.0 + PKCE) qua loopback redirect.
 ///
 /// MetaKit mở trình duyệt tới trang authorize với redirect_uri=http://127.0.0.1:{port}/callback
 /// rồi nghe ở đây. Khi kết quả nằm ở fragment (/callback#…), trang /callback có JavaScript chuyển
@@ -42,7 +42,7 @@ public sealed class LoopbackListener : IDisposable
 
     /// <summary>
     /// Thử mở lần lượt các cổng cho tới khi mở được — redirect_uri phải cố định cho từng profile
-    /// (Khung 03 §3.4 thu hẹp loopback cổng cố định 38511–38513), nên không chọn cổng ngẫu nhiên.
+    /// (loopback cổng cố định 38511–38513), nên không chọn cổng ngẫu nhiên.
     /// </summary>
     public static LoopbackListener Start(IEnumerable<int> ports)
     {
@@ -108,7 +108,7 @@ public sealed class LoopbackListener : IDisposable
     {
         try
         {
-            // Handler timeout (Khung 09 §8.3 auth.browser_timeout): request/header đọc không kết thúc
+            // Handler timeout: request/header đọc không kết thúc
             // thì bỏ qua luôn — điều hướng kế tiếp mở kết nối mới
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
@@ -200,7 +200,7 @@ public sealed class LoopbackListener : IDisposable
                 return text;
         }
 
-        return null; // request line + header không vừa 16KB (Khung 09 §8.3) — từ chối
+        return null; // request line + header không vừa 16KB — từ chối
     }
 
     internal static Dictionary<string, string> ParseQuery(string query)
@@ -237,7 +237,7 @@ public sealed class LoopbackListener : IDisposable
 
     static string Page(string title, string message, bool ok)
     {
-        // Nội dung trả về trình duyệt đã mã hoá trước khi render (Khung 09 §8.4 — XSS defense-in-depth)
+        // Nội dung trả về trình duyệt đã mã hoá trước khi render (XSS defense-in-depth)
         return "<!doctype html><html lang=\"vi\"><head><meta charset=\"utf-8\"><title>TelriDex MetaKit</title>"
                + $"<style>{Style}</style></head><body><main>"
                + $"<div class=\"i\" style=\"background:{(ok ? "#16a34a" : "#dc2626")}\">{(ok ? "&#10003;" : "!")}</div>"

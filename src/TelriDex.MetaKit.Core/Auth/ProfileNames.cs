@@ -139,7 +139,7 @@ public static class ProfileNames
                 return combined;
         }
 
-        // Fallback: đệ quy nested CHỈ từ whitelist key cha (Khung 03).
+        // Fallback: đệ quy nested CHỈ từ whitelist key cha.
         // Không duyệt mù mọi entry.
         if (depth < 2)
         {
