@@ -487,7 +487,6 @@ public sealed class AuthService
 
     public void Logout()
     {
-        string? clientId;
         StoredAuth? previous;
         lock (_gate)
         {
@@ -498,7 +497,7 @@ public sealed class AuthService
         var refreshToken = previous?.RefreshToken;
         if (refreshToken is not null)
         {
-            clientId = previous!.ClientId ?? "YOUR_LEGACY_CLIENT_ID";
+            var clientId = previous!.ClientId ?? "YOUR_LEGACY_CLIENT_ID";
             _ = Task.Run(() => RevokeAsync(refreshToken, clientId));
         }
 

@@ -8,8 +8,7 @@ public static class Pkce
 {
     public static string NewVerifier()
     {
-        var bytes = RandomNumberGenerator.GetBytes(32);
-        return Base64Url(bytes);
+        return Base64Url(RandomNumberGenerator.GetBytes(32));
     }
 
     public static string Challenge(string verifier)

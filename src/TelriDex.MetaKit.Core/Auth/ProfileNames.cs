@@ -89,8 +89,7 @@ public static class ProfileNames
         {
             var b64 = parts[1].Replace('-', '+').Replace('_', '/');
             b64 = b64.PadRight(b64.Length + ((4 - b64.Length % 4) % 4), '=');
-            var bytes = Convert.FromBase64String(b64);
-            return Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(Convert.FromBase64String(b64));
         }
         catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
