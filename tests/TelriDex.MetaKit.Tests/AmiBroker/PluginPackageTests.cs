@@ -10,7 +10,7 @@ public class PluginPackageTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "MetaKit.sln"))) root = Path.GetDirectoryName(root)!;
-        var plugin = Directory.GetDirectories(Path.Combine(root, "008_TelriDexMetaKitApp", "bin"), "plugin", SearchOption.AllDirectories).Single();
+        var plugin = Directory.GetDirectories(Path.Combine(root, "src", "TelriDex.MetaKit.App", "bin"), "plugin", SearchOption.AllDirectories).Single();
         string[] functions = ["Configure", "GetExtraData", "GetPluginInfo", "GetQuotesEx", "GetRecentInfo", "GetStatus",
                               "GetSymbolLimit", "Init", "Notify", "Release", "SetTimeBase"];
 
