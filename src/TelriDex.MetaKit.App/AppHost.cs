@@ -109,7 +109,7 @@ public sealed class AppHost : INotifier, IDisposable
         Bridge = new BridgeHost(app.Dispatcher, DevUrl, L<BridgeHost>());
         BarsWatcher = new BarsWatcher(Explorer, () => Settings.Current.DataDir, Bridge.Emit);
         BridgeMethods.Register(this);
-        Join();
+        ConnectEvents();
 
         _statusTimer = new DispatcherTimer(StatusInterval, DispatcherPriority.Background, (_, _) => OnStatusTick(), app.Dispatcher);
     }
@@ -173,7 +173,7 @@ public sealed class AppHost : INotifier, IDisposable
 
     // ---------------------------------------------------------------- events → UI
 
-    private void Join()
+    private void ConnectEvents()
     {
         Auth.Changed += state => Bridge.Emit("auth.changed", state);
         Account.SessionExpired += () => _ = Task.Run(OnSessionExpiredAsync);
