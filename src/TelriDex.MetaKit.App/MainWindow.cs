@@ -39,7 +39,7 @@ public sealed class MainWindow : Window
         _web = new WebView2 { DefaultBackgroundColor = dark ? System.Drawing.Color.FromArgb(11, 18, 32) : System.Drawing.Color.FromArgb(246, 248, 251) };
         Content = _web;
 
-        RestoreBounds_();
+        RestoreSavedBounds();
 
         // Tiêu đề cửa sổ theo chế độ sáng/tối (cần handle → SourceInitialized)
         SourceInitialized += (_, _) => WindowTheme.Apply(this, dark);
@@ -233,7 +233,7 @@ public sealed class MainWindow : Window
         else _host.QuitAsync();
     }
 
-    private void RestoreBounds_()
+    private void RestoreSavedBounds()
     {
         var wa = SystemParameters.WorkArea;
         var b = _host.Settings.State.WindowBounds;
