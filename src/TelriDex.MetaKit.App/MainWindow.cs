@@ -3,6 +3,7 @@ using System.Windows.Media;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+using TelriDex.MetaKit.App.Bridge;
 using TelriDex.MetaKit.App.Services;
 
 namespace TelriDex.MetaKit.App;
@@ -108,7 +109,7 @@ public sealed class MainWindow : Window
 
         // Nội dung UI nhúng (origin https://app.metakit.local/...). Không phụ thuộc file:// hay localhost.
         var wwwroot = Path.Combine(AppContext.BaseDirectory, "wwwroot");
-        core.SetVirtualHostNameToFolderMapping("app.metakit.local", wwwroot, CoreWebView2HostResourceAccessKind.DenyCors);
+        core.SetVirtualHostNameToFolderMapping(BridgeHost.AppHostName, wwwroot, CoreWebView2HostResourceAccessKind.DenyCors);
 
         // Link ngoài → mở trình duyệt mặc định; KHÔNG bao giờ mở popup/Chrome bên trong ứng dụng.
         core.NewWindowRequested += (_, e) =>
@@ -137,7 +138,7 @@ public sealed class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(_host.DevUrl))
             core.Navigate(_host.DevUrl);
         else if (File.Exists(Path.Combine(wwwroot, "index.html")))
-            core.Navigate("https://app.metakit.local/index.html");
+            core.Navigate(BridgeHost.AppOrigin + "/index.html");
         else
             core.NavigateToString("<html><body style=\"font-family:Segoe UI;padding:40px\">"
                 + "<h2>Thiếu giao diện</h2><p>Chưa có thư mục <code>wwwroot</code>. Chạy <code>npm run build</code> "
@@ -145,7 +146,7 @@ public sealed class MainWindow : Window
     }
 
     private bool IsAppUri(string uri) =>
-        uri.StartsWith("https://app.metakit.local/", StringComparison.OrdinalIgnoreCase) ||
+        uri.StartsWith(BridgeHost.AppOrigin + "/", StringComparison.OrdinalIgnoreCase) ||
         uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase) ||
         uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) ||
         (!string.IsNullOrWhiteSpace(_host.DevUrl) && uri.StartsWith(_host.DevUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
