@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using TelriDex.MetaKit.App.Views;
 
 namespace TelriDex.MetaKit.App.Services;
 
@@ -23,8 +24,8 @@ public sealed class TrayIcon : IDisposable
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Mở TelriDex MetaKit", null, (_, _) => open());
-        menu.Items.Add("Quant AI Studio", null, (_, _) => navigate("studio"));
-        menu.Items.Add("Trung tâm dữ liệu", null, (_, _) => navigate("data"));
+        menu.Items.Add("Quant AI Studio", null, (_, _) => navigate(ViewRoutes.Studio));
+        menu.Items.Add("Trung tâm dữ liệu", null, (_, _) => navigate(ViewRoutes.Data));
         menu.Items.Add("Hướng dẫn sử dụng", null, (_, _) => help());
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Thoát", null, (_, _) => quit());
