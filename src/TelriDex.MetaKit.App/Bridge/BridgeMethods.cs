@@ -140,7 +140,7 @@ public static class BridgeMethods
         });
         b.Map("auth.reopenBrowserLogin", () => h.Auth.ReopenBrowserLogin(url => MainWindow.TryOpenExternal(url.AbsoluteUri)));
         b.Map("auth.cancelBrowserLogin", () => { h.Auth.CancelBrowserLogin(); return null; });
-        b.MapAsync("auth.logout", async () => { await h.LogoutAsync(); return (object?)null; });
+        b.MapAsync("auth.logout", async () => { await h.LogoutAsync(); return null; });
         b.Map("auth.openRegister", () => { MainWindow.OpenExternal(h.Endpoints.RegisterUrl); return null; });
         b.Map("account.openPurchase", () => { MainWindow.OpenExternal(h.Endpoints.PurchaseUrl); return null; });
         b.MapAsync("account.refresh", async () => { await h.Account.RefreshAsync(); return h.Auth.GetState(); });
