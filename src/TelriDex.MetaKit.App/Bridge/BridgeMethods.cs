@@ -446,7 +446,7 @@ public static class BridgeMethods
                 {
                     await h.Indices.CalculateAsync((float)p.BaseValue, baseDate, stockType,
                         h.Settings.Current.UpdateMetaStock, progress);
-                    string at = DateTime.Now.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+                    string at = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
                     h.Settings.UpdateState(s => s.LastCalculatedIndicesAt = at);
                     h.BarsWatcher.MarkType("custom");
                     h.Bridge.Emit("indices.progress", new IndexProgressView
