@@ -174,8 +174,7 @@ public sealed class MainWindow : Window
     {
         try
         {
-            var profile = core.Profile;
-            profile.PreferredColorScheme = theme switch
+            core.Profile.PreferredColorScheme = theme switch
             {
                 "dark" => CoreWebView2PreferredColorScheme.Dark,
                 "light" => CoreWebView2PreferredColorScheme.Light,
