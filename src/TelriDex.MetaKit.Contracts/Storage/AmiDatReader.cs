@@ -10,9 +10,6 @@ namespace TelriDex.MetaKit.Contracts.Storage
     /// </summary>
     public sealed class AmiDatReader : IDisposable
     {
-        private const int HeaderSize = AmiDatFormat.HeaderSize;
-        private const int RecordSize = AmiDatFormat.RecordSize;
-
         private readonly FileStream _stream;
 
         public AmiDatReader(string file)
@@ -40,17 +37,17 @@ namespace TelriDex.MetaKit.Contracts.Storage
 
             int from = limit >= recordCount ? 0 : recordCount - limit;
             int wanted = limit >= recordCount ? recordCount : limit;
-            long offset = HeaderSize + (long)from * RecordSize;
+            long offset = AmiDatFormat.HeaderSize + (long)from * AmiDatFormat.RecordSize;
             long available = Math.Max(0, _stream.Length - offset);
-            int readable = (int)(Math.Min(wanted * (long)RecordSize, available) / RecordSize);
+            int readable = (int)(Math.Min(wanted * (long)AmiDatFormat.RecordSize, available) / AmiDatFormat.RecordSize);
             if (readable <= 0) return result;
 
-            byte[] chunk = new byte[readable * RecordSize];
+            byte[] chunk = new byte[readable * AmiDatFormat.RecordSize];
             _stream.Seek(offset, SeekOrigin.Begin);
-            readable = ReadFully(chunk, 0, chunk.Length) / RecordSize;
+            readable = ReadFully(chunk, 0, chunk.Length) / AmiDatFormat.RecordSize;
             result.Capacity = readable;
             for (int i = 0; i < readable; i++)
-                result.Add(AmiDatFormat.Decode(chunk, i * RecordSize));
+                result.Add(AmiDatFormat.Decode(chunk, i * AmiDatFormat.RecordSize));
             return result;
         }
 
